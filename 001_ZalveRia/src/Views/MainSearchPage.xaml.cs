@@ -1,0 +1,20 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+using Prism.Mvvm;
+
+using Telerik.XamarinForms.DataControlsRenderers.Commands;
+using Telerik.XamarinForms.Primitives;
+using ZalveRia.ViewModels.Lists;
+
+namespace ZalveRia.Views
+{
+	public partial class MainSearchPage : ZalveRia.Controls.BluetoothScanPage
+	{
+		public MainSearchPage()
+		{
+			// Creates the controls declared in XAML; must run first in the constructor.
+			InitializeComponent();
+		}
+	}
+}

@@ -65,7 +65,7 @@ namespace Evnotor.Mobile.CoreStandard.Consts
         public enum BlobStorageCompletionStatus
         {
             Success,
-            Cancel,
+            Cancelled,
             Failure
         }
 

@@ -132,6 +132,14 @@ namespace Evnotor.Mobile.CoreStandard.Consts
                     EvnotorCloudStorageBaseUrl = "https://files-development.example/";
                     break;
             }
+
+            var serverUrl = System.Environment.GetEnvironmentVariable("EVNOTOR_SERVER_URL");
+            if (!string.IsNullOrEmpty(serverUrl))
+            {
+                EvnotorAutorizationBaseUrl = serverUrl + "auth/";
+                EvnotorFarmsBaseUrl = serverUrl;
+                EvnotorCloudStorageBaseUrl = serverUrl + "files/";
+            }
         }
     }
 }

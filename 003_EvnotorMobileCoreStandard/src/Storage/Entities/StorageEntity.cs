@@ -71,7 +71,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage.Entities
 
             SharedAccessBlobPolicy = new SharedAccessBlobPolicy
             {
-                Permissions = blobPermissions,
+                Permissions = (SharedAccessBlobPermissions)blobPermissions,
                 SharedAccessStartTime = expirationStartOffset,
                 SharedAccessExpiryTime = expirationEndOffset
             };

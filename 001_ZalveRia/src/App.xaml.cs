@@ -10,6 +10,13 @@ using ZalveRia.Services;
 using ZalveRia.Providers;
 using System.Globalization;
 using ZalveRia.Resources.Translations;
+using ZalveRia.Services.Analytics;
+using ZalveRia.Views.Actions;
+using ZalveRia.Views.Lists;
+using ZalveRia.Views.Popups;
+using Evnotor.Mobile.CoreStandard.Providers;
+using Evnotor.Mobile.CoreStandard.Services;
+using Xamarin.Forms;
 
 namespace ZalveRia
 {
@@ -50,6 +57,44 @@ namespace ZalveRia
 				_logger?.ReportError("AppMain", e, 200, "OnInitialized");
 				throw;
 			}
+		}
+
+		protected override void RegisterTypes(IContainerRegistry containerRegistry)
+		{
+			containerRegistry.RegisterSingleton<LoggingService>();
+			containerRegistry.RegisterSingleton<ILoggerProvider>(c => c.Resolve<LoggingService>());
+			containerRegistry.RegisterSingleton<LocalService>();
+			containerRegistry.RegisterSingleton<NetworkService>();
+			containerRegistry.RegisterSingleton<AnimalService>();
+			containerRegistry.RegisterSingleton<LoginService>();
+			containerRegistry.RegisterSingleton<CloudService>();
+			containerRegistry.RegisterSingleton<ConnectivityService>();
+			containerRegistry.RegisterSingleton<DialogService>();
+			containerRegistry.RegisterSingleton<HttpService>();
+			containerRegistry.RegisterSingleton<LoginNetworkService>();
+			containerRegistry.RegisterSingleton<CloudStorageService>();
+			containerRegistry.RegisterSingleton<IAnalyticsProvider, ZalveRiaAnalyticsProvider>();
+			containerRegistry.RegisterSingleton<AnalyticsService>();
+			containerRegistry.RegisterSingleton<AppAnalyticsService>();
+
+			containerRegistry.RegisterForNavigation<NavigationPage>();
+			containerRegistry.RegisterForNavigation<SplashPage>();
+			containerRegistry.RegisterForNavigation<LoginPage>();
+			containerRegistry.RegisterForNavigation<MainPage>();
+			containerRegistry.RegisterForNavigation<AnimalPage>();
+			containerRegistry.RegisterForNavigation<AnimalListPage>();
+			containerRegistry.RegisterForNavigation<MyListPage>();
+			containerRegistry.RegisterForNavigation<SortActionPage>();
+			containerRegistry.RegisterForNavigation<InseminationActionPage>();
+			containerRegistry.RegisterForNavigation<VetActionPage>();
+			containerRegistry.RegisterForNavigation<PDCheckActionPage>();
+			containerRegistry.RegisterForNavigation<CalvingActionPage>();
+			containerRegistry.RegisterForNavigation<GroupChangeActionPage>();
+			containerRegistry.RegisterForNavigation<TagAssignActionPage>();
+			containerRegistry.RegisterForNavigation<CodeAssignActionPage>();
+			containerRegistry.RegisterForNavigation<DryActionPage>();
+			containerRegistry.RegisterForNavigation<BcsActionPage>();
+			containerRegistry.RegisterForNavigation<PasswordForgotPopup, PasswordForgotPopupViewModel>();
 		}
 
 		private void InitServices()

@@ -1,9 +1,7 @@
 // Stand-in for Xamarin.Essentials on the device stand-in: device state lives in one folder of this machine (DEVICE_DATA_DIR, default under the temp folder).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 
 namespace Xamarin.Essentials
 {
@@ -20,34 +18,17 @@ namespace Xamarin.Essentials
 
     public static class SecureStorage
     {
-        private static readonly object Gate = new object();
-
-        private static string StorePath => Path.Combine(Directory.CreateDirectory(FileSystem.DataDirectory).FullName, "secure-storage.json");
-
-        private static Dictionary<string, string> Load()
-        {
-            return File.Exists(StorePath)
-                ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(StorePath)) ?? new Dictionary<string, string>()
-                : new Dictionary<string, string>();
-        }
+        private static string PathOf(string key) => Path.Combine(Directory.CreateDirectory(Path.Combine(FileSystem.DataDirectory, "secure-storage")).FullName, key);
 
         public static Task<string> GetAsync(string key)
         {
-            lock (Gate)
-            {
-                return Task.FromResult(Load().TryGetValue(key, out var value) ? value : null);
-            }
+            return Task.FromResult(File.Exists(PathOf(key)) ? File.ReadAllText(PathOf(key)) : null);
         }
 
         public static Task SetAsync(string key, string value)
         {
-            lock (Gate)
-            {
-                var values = Load();
-                values[key] = value;
-                File.WriteAllText(StorePath, JsonConvert.SerializeObject(values));
-                return Task.CompletedTask;
-            }
+            File.WriteAllText(PathOf(key), value ?? string.Empty);
+            return Task.CompletedTask;
         }
     }
 

@@ -240,7 +240,7 @@ namespace ZalveRia.Services
         /// Unlike the load methods, errors here are logged and then rethrown, so the caller must
         /// handle them.
         /// </summary>
-        public async Task<AnimalInfo> GetAnimal(Animal animal)
+        public async Task<Models.Animal.AnimalInfo> GetAnimal(Animal animal)
         {
             _loggingService?.ReportVerbose(_logCategory, "Request to get  animal info for animal id:  " + animal?.AnimalId);
 

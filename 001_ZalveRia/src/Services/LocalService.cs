@@ -414,7 +414,7 @@ namespace ZalveRia.Services
                 found.AnimalStatus = updatedAnimal.AnimalStatus;
                 found.GroupNumber = updatedAnimal.GroupNumber;
             }
-            SaveRecentSearchedAnimals();
+            SaveMyListAnimals();
         }
 
         public void UpdateVetEventHistory(VetActionHistoryModel newHistoryModel)

@@ -25,6 +25,9 @@ namespace ZalveRia.Services
             if (_logger != null)
                 return;
 
+            var createInstance = ConfigurationItemFactory.Default.CreateInstance;
+            ConfigurationItemFactory.Default.CreateInstance = type => type == typeof(DeviceIDRenderer) ? new DeviceIDRenderer(_deviceIdProvider) : createInstance(type);
+
             try
             {
                 var stream = EmbeddedResourcesHelper.GetEmbeddedResourceStream(GetType().GetTypeInfo().Assembly, "NLog.config");

@@ -186,7 +186,7 @@ namespace ZalveRia.Services
         /// <returns>The animal info.</returns>
         /// <param name="animalID">Animal Identifier.</param>
         /// <param name="status">Animal status</param>
-        public async Task<AnimalInfo> GetAnimalInfo(int animalID, FenvelioAnimalStatus status)
+        public async Task<Models.Animal.AnimalInfo> GetAnimalInfo(int animalID, FenvelioAnimalStatus status)
         {
             try
             {
@@ -203,7 +203,7 @@ namespace ZalveRia.Services
                 Stopwatch timer = new Stopwatch();
                 timer.Start();
 
-                var response = await _httpService.Get<AnimalInfo>(serviceUrl, action, null, null, _localService.ServicebusSettings.SasToken);
+                var response = await _httpService.Get<Models.Animal.AnimalInfo>(serviceUrl, action, null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
                 _loggingService?.ReportVerbose(_logCategory, $"Results for Get animal info: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalInfo));

@@ -28,7 +28,7 @@ namespace ZalveRia.ViewModels
    internal class AnimalPageViewModel : ViewModelBase
    {
       private Animal _animal;
-      private AnimalInfo _animalInfo;
+      private Models.Animal.AnimalInfo _animalInfo;
       private AnimalInfoModel _animalInfoModel;
       private readonly DialogService _dialogService;
       private readonly AnimalService _animalService;
@@ -95,7 +95,7 @@ namespace ZalveRia.ViewModels
          set => SetProperty(ref _animal, value);
       }
 
-      public AnimalInfo AnimalInfo
+      public Models.Animal.AnimalInfo AnimalInfo
       {
          get => _animalInfo;
          set => SetProperty(ref _animalInfo, value);

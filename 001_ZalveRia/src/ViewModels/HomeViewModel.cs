@@ -1,9 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ZalveRia.Constants;
 using ZalveRia.Enums;
-using ZalveRia.Extensions;
 using ZalveRia.Models;
 using ZalveRia.Resources.Translations;
 using ZalveRia.Services;

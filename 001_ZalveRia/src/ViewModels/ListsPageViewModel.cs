@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using ZalveRia.Enums;
 using ZalveRia.Events;
-using ZalveRia.Extensions;
 using ZalveRia.Models;
 using ZalveRia.Services;
 using ZalveRia.Services.Analytics;

@@ -149,7 +149,7 @@ namespace ZalveRia.ViewModels
                 return;
             }
 
-            Logger?.ReportVerbose(LogCategory, $"About to change to {nameof(MainSearchViewModel)}");
+            Logger?.ReportVerbose(LogCategory, $"About to change to {nameof(MainSearchPageViewModel)}");
             ShowPassword = false;
 
             if (httpStatusCode == HttpStatusCode.OK)

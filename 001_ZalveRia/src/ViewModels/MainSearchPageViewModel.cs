@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ZalveRia.Events;
 using ZalveRia.Enums;
-using ZalveRia.Extentions;
 using ZalveRia.Models.Actions;
 using ZalveRia.Models.Animal;
 using ZalveRia.Providers;
@@ -471,7 +470,7 @@ namespace ZalveRia.ViewModels
                     analyticsEvent.Properties.ResultCount = SearchResults?.Count ?? 0;
                     AnalyticsService?.TrackEvent(analyticsEvent);
 
-                    Logger?.ReportVerbose(LogCategory, $"About to call to {nameof(AnimalService)}.{nameof(AnimalService.GetAnimalInfo)} for {animal}");
+                    Logger?.ReportVerbose(LogCategory, $"About to call to {nameof(AnimalService)}.{nameof(AnimalService.GetAnimal)} for {animal}");
                     // Navigation is posted to the main thread and not awaited, so the reset of
                     // _currentSelection and IsBusy after the lock happens before the page has
                     // opened.

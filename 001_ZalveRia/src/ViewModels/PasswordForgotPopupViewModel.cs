@@ -116,7 +116,7 @@ namespace ZalveRia.ViewModels
             Logger?.ReportVerbose(LogCategory, $"Displaying forgot password message for code: {code}");
 
             if (_dialogService is null || AnalyticsService is null) return;
-            var animalInfoAnalyticsEvent = new AppAnalyticsEvent("ForgotPassword");
+            var animalInfoAnalyticsEvent = new AppAnalyticsEvent("ForgotPassword", null);
             switch (code)
             {
                 case HttpStatusCode.OK:

@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ZalveRia.ViewModels.Animals;
 using Prism.Events;
 
 namespace ZalveRia.Views

@@ -3,8 +3,6 @@ using Xamarin.Forms.Xaml;
 
 using Prism.Mvvm;
 
-using Telerik.XamarinForms.DataControlsRenderers.Commands;
-using Telerik.XamarinForms.Primitives;
 using ZalveRia.ViewModels.Lists;
 
 namespace ZalveRia.Views

@@ -1,5 +1,3 @@
-using ZalveRia.AGP.EventArgs;
-using ZalveRia.Extensions;
 using ZalveRia.Providers;
 
 namespace ZalveRia.Droid.Providers

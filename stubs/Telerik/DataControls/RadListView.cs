@@ -40,6 +40,10 @@ namespace Telerik.XamarinForms.DataControls
             propertyChanged: (b, o, n) => ((RadListView)b).Observe(o as INotifyCollectionChanged, n as INotifyCollectionChanged),
             defaultValueCreator: b => ((RadListView)b).CreateObserved<SortDescriptorBase>());
 
+        public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(RadListView),
+            defaultBindingMode: BindingMode.TwoWay,
+            propertyChanged: (b, o, n) => ((RadListView)b).OnSelectedItemChanged(n));
+
         private readonly DataView _dataView;
         private readonly ObservableCollection<object> _selectedItems = new ObservableCollection<object>();
         private bool _loaded;
@@ -102,6 +106,27 @@ namespace Telerik.XamarinForms.DataControls
 
         public IList SelectedItems { get; }
 
+        public object SelectedItem
+        {
+            get => GetValue(SelectedItemProperty);
+            set => SetValue(SelectedItemProperty, value);
+        }
+
+        private void OnSelectedItemChanged(object item)
+        {
+            if (item == null)
+            {
+                foreach (var old in _selectedItems.ToList())
+                {
+                    DeselectItem(old);
+                }
+            }
+            else
+            {
+                SelectItem(item);
+            }
+        }
+
         public IDataViewCollection GetDataView()
         {
             if (!_loaded)
@@ -145,6 +170,7 @@ namespace Telerik.XamarinForms.DataControls
             }
 
             _selectedItems.Add(item);
+            SelectedItem = item;
             SendSelectionChanged(new List<object> { item }, oldItems);
         }
 
@@ -152,6 +178,11 @@ namespace Telerik.XamarinForms.DataControls
         {
             if (_selectedItems.Remove(item))
             {
+                if (Equals(SelectedItem, item))
+                {
+                    SelectedItem = _selectedItems.LastOrDefault();
+                }
+
                 SendSelectionChanged(null, new List<object> { item });
             }
         }

@@ -82,7 +82,7 @@ namespace ZalveRia.Models.Actions
 
     public class CodeAssignAction : BaseAction
     {
-        public int AfifarmCodeId { get; set; }
+        public int FenvelioCodeId { get; set; }
     }
 
     public class DryAction : BaseAction

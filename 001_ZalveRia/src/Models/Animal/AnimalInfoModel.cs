@@ -28,7 +28,7 @@ namespace ZalveRia.Models.Animal
 
             switch (info.AnimalStatus)
             {
-                case AfifarmAnimalStatus.Milk:
+                case FenvelioAnimalStatus.Milk:
                 {
                     if (info.DaysInMilk.HasValue)
                     {
@@ -72,7 +72,7 @@ namespace ZalveRia.Models.Animal
 
                 // For dry cows the second box shows pregnancy days and the third box shows the due
                 // date, unless days after insemination is set.
-                case AfifarmAnimalStatus.Dry:
+                case FenvelioAnimalStatus.Dry:
                 {
                     if (info.DryDays.HasValue)
                     {
@@ -106,9 +106,9 @@ namespace ZalveRia.Models.Animal
 
                 // All three heifer statuses share this branch. Other statuses leave the box
                 // properties null.
-                case AfifarmAnimalStatus.Heifer:
-                case AfifarmAnimalStatus.HeiferLessThan150Days:
-                case AfifarmAnimalStatus.HeiferNotInsemination:
+                case FenvelioAnimalStatus.Heifer:
+                case FenvelioAnimalStatus.HeiferLessThan150Days:
+                case FenvelioAnimalStatus.HeiferNotInsemination:
                     FirstBoxMainInfo = !info.AgeInMonths.HasValue ? "--" : $"{info.AgeInMonths.Value} {AppResources.Months}";
                     // The insemination count is turned into text through a resource lookup keyed
                     // by the bare number, e.g. "2".

@@ -36,10 +36,10 @@ namespace ZalveRia.Models.Animal
         /// </summary>
         private bool CheckCalvingStatus(AnimalInfo info)
         {
-            if (info.AnimalStatus != AfifarmAnimalStatus.Dry
-                && info.AnimalStatus != AfifarmAnimalStatus.Heifer
-                && info.AnimalStatus != AfifarmAnimalStatus.HeiferLessThan150Days
-                && info.AnimalStatus != AfifarmAnimalStatus.HeiferNotInsemination)
+            if (info.AnimalStatus != FenvelioAnimalStatus.Dry
+                && info.AnimalStatus != FenvelioAnimalStatus.Heifer
+                && info.AnimalStatus != FenvelioAnimalStatus.HeiferLessThan150Days
+                && info.AnimalStatus != FenvelioAnimalStatus.HeiferNotInsemination)
                 return false;
 
             if (info.GynecologicalStatusCode != GynecologicalStatus.PositivePD)

@@ -70,12 +70,12 @@ namespace ZalveRia.Models.Animal
         }
     }
 
-    public class SuspectedSickAnimal : Entities.Animal
+    public class SuspectedSickAnimal : Animal
     {
         public List<IllnessType> SuspectedIllnesses { get; set; }
     }
 
-    public class SickAnimalModel : Entities.Animal
+    public class SickAnimalModel : Animal
     {
         public UiIllnessType Illness { get; set; }
 

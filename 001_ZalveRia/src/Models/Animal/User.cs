@@ -1,5 +1,3 @@
-using ZalveRia.Entities;
-
 namespace ZalveRia.Models.Animal
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using AnimalInfo.Core.Entities;
-using ZalveRia.Entities;
 
 namespace ZalveRia.Models.Animal
 {
@@ -18,7 +17,7 @@ namespace ZalveRia.Models.Animal
     /// An animal placed on a vet visit, with the reason and the owning visit's id and name copied
     /// onto it.
     /// </summary>
-    public class VetVisitAnimal : Entities.Animal
+    public class VetVisitAnimal : Animal
     {
         public string Reason { get; set; }
 

@@ -22,7 +22,7 @@ namespace ZalveRia.ViewModels.Actions
     {
         private readonly IEventAggregator _aggregator;
         private readonly DialogService _dialogService;
-        protected readonly ActionService ActionService;
+        protected readonly NetworkService ActionService;
         protected readonly AnimalService AnimalService;
         
         private ActionType _selectedAction;
@@ -51,7 +51,7 @@ namespace ZalveRia.ViewModels.Actions
             LoggingService loggerProvider,
             AppAnalyticsService analyticsService,
             AnimalService animalService,
-            ActionService actionService,
+            NetworkService actionService,
             ConnectivityService connectivityService,
             DialogService dialogService,
             IEventAggregator aggregator) :

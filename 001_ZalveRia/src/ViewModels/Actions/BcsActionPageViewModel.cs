@@ -21,7 +21,7 @@ namespace ZalveRia.ViewModels.Actions
         /// </summary>
         private double _selectedBcs = 1;
         public BcsActionPageViewModel(INavigationService navigationService, LoggingService loggerProvider, 
-            AppAnalyticsService analyticsService, AnimalService animalService, ActionService actionService, 
+            AppAnalyticsService analyticsService, AnimalService animalService, NetworkService actionService, 
             ConnectivityService connectivityService, DialogService dialogService, IEventAggregator aggregator)
             : base(navigationService, loggerProvider, analyticsService, animalService, actionService, 
                   connectivityService, dialogService, aggregator)

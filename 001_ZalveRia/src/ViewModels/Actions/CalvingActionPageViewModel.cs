@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ZalveRia.Models;
 using ZalveRia.Models.Actions;
-using ZalveRia.Models.Domain;
 using ZalveRia.Resources.Translations;
 using ZalveRia.Services;
 using ZalveRia.Services.Analytics;
@@ -86,7 +85,7 @@ namespace ZalveRia.ViewModels.Actions
             LoggingService loggerProvider,
             AppAnalyticsService analyticsService,
             AnimalService animalService,
-            ActionService actionService,
+            NetworkService actionService,
             ConnectivityService connectivityService,
             DialogService dialogService,
             IEventAggregator aggregator) : base(navigationService, loggerProvider, analyticsService, animalService, actionService, connectivityService, dialogService, aggregator)

@@ -46,7 +46,7 @@ namespace ZalveRia.ViewModels.Actions
             LoggingService loggerProvider, 
             AppAnalyticsService analyticsService, 
             AnimalService animalService, 
-            ActionService actionService, 
+            NetworkService actionService, 
             ConnectivityService connectivityService, 
             DialogService dialogService, 
             IEventAggregator aggregator) : base(navigationService, loggerProvider, analyticsService, animalService, actionService, connectivityService, dialogService, aggregator)

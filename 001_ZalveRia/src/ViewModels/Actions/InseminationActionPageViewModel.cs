@@ -38,7 +38,7 @@ namespace ZalveRia.ViewModels.Actions
         private string _selectedBreederText = string.Empty;
 
         public InseminationActionPageViewModel(INavigationService navigationService, LoggingService loggerProvider,
-            AppAnalyticsService analyticsService, AnimalService animalService, ActionService actionService 
+            AppAnalyticsService analyticsService, AnimalService animalService, NetworkService actionService 
             , ConnectivityService connectivityService, DialogService dialogService, IEventAggregator aggregator, 
             LocalService localService)
             : base(navigationService, loggerProvider, analyticsService, animalService, actionService, connectivityService, dialogService, aggregator)

@@ -44,7 +44,7 @@ namespace ZalveRia.ViewModels.Actions
         private bool _initialized;
 
         public PDCheckActionPageViewModel(INavigationService navigationService, LoggingService loggerProvider,AppAnalyticsService analyticsService,
-            AnimalService animalService, ActionService actionService, ConnectivityService connectivityService, 
+            AnimalService animalService, NetworkService actionService, ConnectivityService connectivityService, 
             DialogService dialogService, IEventAggregator aggregator)
 
             : base(navigationService, loggerProvider, analyticsService, animalService, actionService,connectivityService, dialogService, aggregator)

@@ -50,7 +50,7 @@ namespace ZalveRia.ViewModels.Actions
 			LoggingService loggerProvider,
 			AppAnalyticsService analyticsService,
 			AnimalService animalService,
-			ActionService actionService,
+			NetworkService actionService,
 			ConnectivityService connectivityService,
 			DialogService dialogService,
 			IEventAggregator aggregator)

@@ -66,7 +66,7 @@ namespace ZalveRia.ViewModels.Actions
 			LoggingService loggerProvider,
 			AppAnalyticsService analyticsService,
 			AnimalService animalService,
-			ActionService actionService,
+			NetworkService actionService,
 			IEventAggregator eventAggregator,
 			ConnectivityService connectivityService,
 			DialogService dialogService,

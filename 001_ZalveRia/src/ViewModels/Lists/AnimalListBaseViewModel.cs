@@ -14,7 +14,6 @@ using Telerik.XamarinForms.Common;
 using Telerik.XamarinForms.DataControls.ListView;
 using Telerik.XamarinForms.DataControls.ListView.Commands;
 using Xamarin.Forms;
-using Location = ZalveRia.Models.Animal.Location;
 
 namespace ZalveRia.ViewModels.Lists
 {

@@ -201,7 +201,7 @@ namespace ZalveRia.ViewModels.Lists
                 // more than that were loaded.
                 this.SearchResults = new ObservableCollection<Animal>(this.Animals.Take(100));
                 this.IsBusy = false;
-                var customEvent = new AppAnalyticsEvent(type: analyticsType, event_name: "Success");
+                var customEvent = new AppAnalyticsEvent(analyticsType, "Success");
                 customEvent.Properties.ResultCount = "" + this.Animals.Count;
                 AnalyticsService.TrackEvent(customEvent);
             }

@@ -1,0 +1,8 @@
+using Evnotor.Mobile.CoreStandard.Controls;
+
+namespace ZalveRia.Controls
+{
+    public class BluetoothScanPage : SafeAreaContentPage
+    {
+    }
+}

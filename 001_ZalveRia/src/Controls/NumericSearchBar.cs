@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace ZalveRia.Controls
+{
+    public class NumericSearchBar : SearchBar
+    {
+    }
+}

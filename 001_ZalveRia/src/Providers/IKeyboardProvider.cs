@@ -1,0 +1,9 @@
+using System;
+
+namespace ZalveRia.Providers
+{
+    public interface IKeyboardProvider
+    {
+        event EventHandler<string> KeyDownEvent;
+    }
+}

@@ -1,0 +1,9 @@
+using System.Globalization;
+
+namespace ZalveRia.Providers
+{
+    public interface ILocaleProvider
+    {
+        CultureInfo DeviceCultureInfo { get; }
+    }
+}

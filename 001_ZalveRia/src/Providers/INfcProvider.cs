@@ -1,0 +1,9 @@
+namespace ZalveRia.Providers
+{
+    public interface INfcProvider
+    {
+        bool IsNfcOnDemandSupported();
+
+        void StartOnDemandScanning();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalveRia.Services
+{
+    public static class ErrorReportingLoggingParameters
+    {
+        public const int LogToCrashiltyic = 200;
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using Device;
+
+namespace ZalveRia.Tests
+{
+    /// <summary>
+    /// Starts the phone in-process against the farm server that .ci/run starts (127.0.0.1:5080), each time with a new
+    /// device storage folder.
+    /// </summary>
+    public abstract class PhoneJobs : IDisposable
+    {
+        protected static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
+
+        protected PhoneJobs()
+        {
+            Environment.SetEnvironmentVariable("EVNOTOR_SERVER_URL", "http://127.0.0.1:5080/");
+            DataDirectory = Path.Combine(Path.GetTempPath(), "zr-phone-" + Guid.NewGuid().ToString("N"));
+            Phone = new Phone(DataDirectory);
+        }
+
+        protected string DataDirectory { get; }
+
+        protected Phone Phone { get; private set; }
+
+        protected string Restart()
+        {
+            Phone.Quit();
+            Phone = new Phone(DataDirectory);
+            return Phone.Launch();
+        }
+
+        protected string SignIn(string account = "farmer", string password = "farm123")
+        {
+            Phone.Launch();
+            Phone.WaitFor("LoginPage", Patience);
+            Phone.Send($"type AccountEntry {account}");
+            Phone.Send($"type PasswordEntry {password}");
+            Phone.Send("tap Sign in");
+            return Phone.WaitFor("MainPage", Patience);
+        }
+
+        public void Dispose()
+        {
+            Phone.Dispose();
+            Environment.SetEnvironmentVariable("EVNOTOR_SERVER_URL", null);
+            Directory.Delete(DataDirectory, true);
+        }
+    }
+}

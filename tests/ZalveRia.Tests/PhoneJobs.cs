@@ -5,8 +5,8 @@ using Device;
 namespace ZalveRia.Tests
 {
     /// <summary>
-    /// Starts the phone in-process against the farm server that .ci/run starts (127.0.0.1:5080), each time with a new
-    /// device storage folder.
+    /// Starts the phone in-process against the farm server that .ci/run starts (FARM_URL, default http://127.0.0.1:5080),
+    /// each time with a new device storage folder.
     /// </summary>
     public abstract class PhoneJobs : IDisposable
     {
@@ -14,7 +14,7 @@ namespace ZalveRia.Tests
 
         protected PhoneJobs()
         {
-            Environment.SetEnvironmentVariable("EVNOTOR_SERVER_URL", "http://127.0.0.1:5080/");
+            Environment.SetEnvironmentVariable("EVNOTOR_SERVER_URL", (Environment.GetEnvironmentVariable("FARM_URL") ?? "http://127.0.0.1:5080") + "/");
             DataDirectory = Path.Combine(Path.GetTempPath(), "zr-phone-" + Guid.NewGuid().ToString("N"));
             Phone = new Phone(DataDirectory);
         }

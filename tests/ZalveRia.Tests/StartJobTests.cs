@@ -20,5 +20,19 @@ namespace ZalveRia.Tests
             Assert.Contains("(Sign in)", login);
             Assert.Contains("(Forgot password)", login);
         }
+
+        [Fact]
+        public void NfcParser_accepts_only_collar_tags_of_version_1()
+        {
+            Phone.Launch();
+
+            Assert.Equal("20001", Helpers.NfcParser.GetDeviceId("Evnotor_V1_ValderoCollar_20001"));
+            Assert.Equal("42", Helpers.NfcParser.GetDeviceId("evnotor_v1_valderocollar_42_7"));
+            Assert.Equal("", Helpers.NfcParser.GetDeviceId("Other_V1_ValderoCollar_20001"));
+            Assert.Equal("", Helpers.NfcParser.GetDeviceId("Evnotor_V2_ValderoCollar_20001"));
+            Assert.Equal("", Helpers.NfcParser.GetDeviceId("Evnotor_V1_Wand_20001"));
+            Assert.Equal("", Helpers.NfcParser.GetDeviceId("Evnotor_V1_ValderoCollar"));
+            Assert.Equal("", Helpers.NfcParser.GetDeviceId(""));
+        }
     }
 }

@@ -564,8 +564,8 @@ namespace Evnotor.Mobile.CoreStandard.Storage
         }
 
         /// <summary>
-        /// Returns properties without fetching them, so values other than defaults appear only if
-        /// this reference was already populated.
+        /// Fetches the attributes first, blocking like GetBlobs; a missing blob or a failed call
+        /// gives null.
         /// </summary>
         public BlobProperties GetBlobProperties(StorageEntity storageEntity)
         {
@@ -574,6 +574,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
             try
             {
                 var targetCloudBlockClob = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
+                targetCloudBlockClob.FetchAttributesAsync().Wait();
                 blobProperties = targetCloudBlockClob.Properties;
             }
             catch (Exception)

@@ -157,9 +157,8 @@ api.MapGet("/animals/extended/{id:int}", (int id, string? status) =>
     }
     return farm.Read(now => farm.Find(id) switch
     {
-        null => Results.NotFound(),
-        // An animal that has left the active herd has no card: the answer is an empty (null) record.
-        var cow when !Farm.InHerd(cow) => Results.Text("null", "application/json"),
+        // An unknown animal, or one that has left the active herd, has no card: the answer is an empty (null) record.
+        var cow when cow == null || !Farm.InHerd(cow) => Results.Text("null", "application/json"),
         var cow => Results.Ok(farm.Info(cow, now)),
     });
 });

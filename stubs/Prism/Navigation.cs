@@ -151,6 +151,7 @@ namespace Prism.Navigation
     public class PageNavigationService : INavigationService
     {
         private static readonly ConditionalWeakTable<Page, object> _createdPages = new ConditionalWeakTable<Page, object>();
+        private static bool _goingBack;
         private readonly IContainerExtension _container;
         private readonly IApplicationProvider _applicationProvider;
 
@@ -256,7 +257,15 @@ namespace Prism.Navigation
                 throw new NavigationException("There is no page to go back to.");
             }
             var popped = host.CurrentPage;
-            await host.PopAsync(false);
+            _goingBack = true;
+            try
+            {
+                await host.PopAsync(false);
+            }
+            finally
+            {
+                _goingBack = false;
+            }
             Invoke<INavigationAware>(popped, v => v.OnNavigatedFrom(parameters));
             Invoke<INavigationAware>(host.CurrentPage, v => v.OnNavigatedTo(parameters));
             Destroy(popped);
@@ -293,6 +302,10 @@ namespace Prism.Navigation
                 ?? throw new NavigationException($"No page is registered for navigation under the name '{name}'.");
             var page = (Page)(type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : _container.Resolve(type));
             _createdPages.GetValue(page, _ => new object());
+            if (page is NavigationPage navigationPage)
+            {
+                navigationPage.Popped += OnSystemGoBack;
+            }
             if (page is TabbedPage tabbedPage)
             {
                 foreach (var child in tabbedPage.Children.Where(c => c.BindingContext == null || c.BindingContext == page.BindingContext))
@@ -333,6 +346,19 @@ namespace Prism.Navigation
                     }
                 }
             }
+        }
+
+        // A page popped by the device (hardware back key or the navigation-bar arrow) is navigated from, and the page below it to.
+        private static void OnSystemGoBack(object sender, NavigationEventArgs e)
+        {
+            if (_goingBack)
+            {
+                return;
+            }
+            var parameters = new NavigationParameters();
+            Invoke<INavigationAware>(e.Page, v => v.OnNavigatedFrom(parameters));
+            Invoke<INavigationAware>(((NavigationPage)sender).CurrentPage, v => v.OnNavigatedTo(parameters));
+            Destroy(e.Page);
         }
 
         private static void NotifyNavigated(Page from, List<Page> to, INavigationParameters parameters)

@@ -19,10 +19,10 @@ namespace ZalveRia.Helpers
 
         public override string FormatTypedValue(DateTime value)
         {
-            // The heat start must be under 24 hours old, and the tick must fall 0 to 60 seconds
+            // The heat start must be under 24 hours old, and the tick must fall 0 to 60 minutes
             // before it, both bounds exclusive. For example, a 13:00 tick with heat starting at
-            // 13:00:30 matches, but a tick at exactly 13:00:30 does not.
-            if(_fertilityInfo.HeatStartTime.HasValue && (DateTime.Now - _fertilityInfo.HeatStartTime.Value).TotalHours < 24 && (_fertilityInfo.HeatStartTime.Value - value).TotalSeconds < 60 && (_fertilityInfo.HeatStartTime.Value - value).TotalSeconds > 0)
+            // 13:37 matches, but a tick at exactly 13:37 does not.
+            if(_fertilityInfo.HeatStartTime.HasValue && (DateTime.Now - _fertilityInfo.HeatStartTime.Value).TotalHours < 24 && (_fertilityInfo.HeatStartTime.Value - value).TotalMinutes < 60 && (_fertilityInfo.HeatStartTime.Value - value).TotalMinutes > 0)
             {
                 return AppResources.HeatStarted;
             }

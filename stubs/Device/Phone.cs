@@ -114,6 +114,7 @@ namespace Device
                 {
                     CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
                     CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
+                    Xamarin.Essentials.Connectivity.ClearHandlers();
                     var activity = new MainActivity { Intent = new Intent("android.intent.action.MAIN") };
                     _activity = activity;
                     _instrumentation.CallActivityOnCreate(activity, new Bundle());

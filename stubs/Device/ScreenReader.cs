@@ -227,6 +227,7 @@ namespace Device
         {
             public DataTemplate Template;
             public View View;
+            public object Source;
         }
 
         private sealed class Walker
@@ -496,7 +497,7 @@ namespace Device
                 }
 
                 var views = ItemViews.GetValue(owner, _ => new Dictionary<object, ItemView>(ReferenceEqualityComparer.Instance));
-                if (!views.TryGetValue(item, out var cached) || cached.Template != template)
+                if (!views.TryGetValue(item, out var cached) || cached.Template != template || cached.Source != (owner as RadListView)?.ItemsSource)
                 {
                     var content = template.CreateContent();
                     var view = content as View ?? (content as ViewCell)?.View;
@@ -507,7 +508,7 @@ namespace Device
 
                     view.Parent = owner;
                     view.BindingContext = item;
-                    cached = new ItemView { Template = template, View = view };
+                    cached = new ItemView { Template = template, View = view, Source = (owner as RadListView)?.ItemsSource };
                     views[item] = cached;
                 }
 

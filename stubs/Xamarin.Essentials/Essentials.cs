@@ -69,6 +69,14 @@ namespace Xamarin.Essentials
             NetworkAccess = access;
             ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(access));
         }
+
+        /// <summary>
+        /// The device calls this when it starts the app in a new process: the handlers of the app it closed went with that process.
+        /// </summary>
+        public static void ClearHandlers()
+        {
+            ConnectivityChanged = null;
+        }
     }
 
     public readonly struct DevicePlatform : IEquatable<DevicePlatform>

@@ -196,6 +196,10 @@ namespace ZalveRia.ViewModels.Actions
                             case CalvingAction calvingAction:
                                 isSuccess = await ActionService.SaveCalvingAction(calvingAction);
                                 eventType = "CalvingAction";
+                                if (isSuccess)
+                                {
+                                    AnimalService.UpdateActiveAnimal(calvingAction);
+                                }
                                 break;
                             case CodeAssignAction codeAssignAction:
                                 isSuccess = await ActionService.SaveCodeAssignAction(codeAssignAction);

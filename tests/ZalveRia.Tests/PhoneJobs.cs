@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Threading;
 using Device;
+using Prism;
+using Prism.Ioc;
+using ZalveRia.Services;
 
 namespace ZalveRia.Tests
 {
@@ -30,6 +34,9 @@ namespace ZalveRia.Tests
             return Phone.Launch();
         }
 
+        /// <summary>
+        /// Signs in and returns the main page once the herd and the farm's settings have loaded.
+        /// </summary>
         protected string SignIn(string account = "farmer", string password = "farm123")
         {
             Phone.Launch();
@@ -37,7 +44,14 @@ namespace ZalveRia.Tests
             Phone.Send($"type AccountEntry {account}");
             Phone.Send($"type PasswordEntry {password}");
             Phone.Send("tap Sign in");
-            return Phone.WaitFor("MainPage", Patience);
+            Phone.WaitFor("MainPage", Patience);
+            var animals = PrismApplicationBase.Current.Container.Resolve<AnimalService>();
+            var until = DateTime.Now + Patience;
+            while ((animals.Settings == null || !animals.HasAnimals || Phone.Screen().Contains("<busy>")) && DateTime.Now < until)
+            {
+                Thread.Sleep(100);
+            }
+            return Phone.Screen();
         }
 
         public void Dispose()

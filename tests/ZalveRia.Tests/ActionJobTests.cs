@@ -35,7 +35,11 @@ namespace ZalveRia.Tests
             if (list == null)
                 Do("tab Search", $"type SearchEntry {id}", "tap Search");
             else
-                Do("tab Lists", $"tap {list}", $"type AnimalSearchBar {id}", "item listView 1");
+            {
+                Do("tab Lists", $"tap {list}");
+                Idle();
+                Do($"type AnimalSearchBar {id}", "item listView 1");
+            }
             Phone.WaitFor($"AnimalPage: {id}(", Patience);
             var menu = Phone.Send("tap Actions");
             Phone.Send($"item ActionsList {action}");

@@ -125,6 +125,7 @@ namespace ZalveRia.Tests
             SignIn();
             Phone.Send("tab Lists");
             Phone.Send("tap Vet visits");
+            Idle();
             Phone.Send("type AnimalSearchBar 1091");
             Phone.Send("item 1");
             Phone.WaitFor("Animal 1091 was not found.", Patience);

@@ -47,11 +47,26 @@ namespace ZalveRia.Tests
             Phone.WaitFor("MainPage", Patience);
             var animals = PrismApplicationBase.Current.Container.Resolve<AnimalService>();
             var until = DateTime.Now + Patience;
-            while ((animals.Settings == null || !animals.HasAnimals || Phone.Screen().Contains("<busy>")) && DateTime.Now < until)
+            while ((animals.Settings == null || !animals.HasAnimals) && DateTime.Now < until)
             {
                 Thread.Sleep(100);
             }
-            return Phone.Screen();
+            return Idle();
+        }
+
+        /// <summary>
+        /// Returns the screen once the page no longer shows itself busy (e.g. a list still loading).
+        /// </summary>
+        protected string Idle()
+        {
+            var until = DateTime.Now + Patience;
+            var screen = Phone.Screen();
+            while (screen.Contains("<busy>") && DateTime.Now < until)
+            {
+                Thread.Sleep(100);
+                screen = Phone.Screen();
+            }
+            return screen;
         }
 
         public void Dispose()

@@ -322,44 +322,5 @@ namespace ZalveRia.Tests
             Assert.Contains("\"activeTag\":20403,\"passiveTag1\":\"982000746504999\"", Assign(20403, "982000746504003", Keep, tag => tag.NewTag.Value = "98200 0746 5049 99"));
             Assert.Contains("\"activeTag\":0,\"passiveTag1\":null", Assign(20403, "982000746504999", tag => tag.RemoveCurrentTag = true, tag => tag.RemoveCurrentTag = true));
         }
-
-        // Relays the phone to the farm server; while stopped, the server is unreachable.
-        private sealed class Relay : IDisposable
-        {
-            private readonly List<TcpClient> _open = new List<TcpClient>();
-            private readonly int _farm;
-            private TcpListener _listener;
-
-            public Relay(int farm)
-            {
-                _farm = farm;
-                Start();
-            }
-
-            public int Port { get; private set; }
-
-            public async void Start()
-            {
-                (_listener = new TcpListener(IPAddress.Loopback, Port)).Start();
-                Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-                while (await _listener.AcceptTcpClientAsync().ContinueWith(t => t.IsCompletedSuccessfully ? t.Result : null) is { } phone)
-                {
-                    var farm = new TcpClient("127.0.0.1", _farm);
-                    lock (_open)
-                        _open.AddRange(new[] { phone, farm });
-                    _ = phone.GetStream().CopyToAsync(farm.GetStream()).ContinueWith(_ => farm.Dispose());
-                    _ = farm.GetStream().CopyToAsync(phone.GetStream()).ContinueWith(_ => phone.Dispose());
-                }
-            }
-
-            public void Stop()
-            {
-                _listener.Stop();
-                lock (_open)
-                    _open.ForEach(c => c.Dispose());
-            }
-
-            public void Dispose() => Stop();
-        }
     }
 }

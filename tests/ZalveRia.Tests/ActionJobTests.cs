@@ -41,7 +41,9 @@ namespace ZalveRia.Tests
                 Do($"type AnimalSearchBar {id}", "item listView 1");
             }
             Phone.WaitFor($"AnimalPage: {id}(", Patience);
-            var menu = Phone.Send("tap Actions");
+            Idle();
+            Phone.Send("tap Actions");
+            var menu = Phone.WaitFor("ActionsList:", Patience);
             Phone.Send($"item ActionsList {action}");
             return menu;
         }

@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Evnotor.Mobile.CoreStandard.Enums;
 using Evnotor.Mobile.CoreStandard.Services;
@@ -60,6 +64,17 @@ namespace ZalveRia.Tests
             var farm = Environment.GetEnvironmentVariable("EVNOTOR_SERVER_URL");
             Environment.SetEnvironmentVariable("EVNOTOR_SERVER_URL", Refusing);
             Phone.Send("wait 39610");
+            bool RenewalFailed() => Directory.GetFiles(Path.Combine(DataDirectory, "files", "logs")).Any(f =>
+            {
+                using var log = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return Regex.IsMatch(log.ReadToEnd(), "LoginTimer (TryAutoLogin failed|fired error)");
+            });
+            var until = DateTime.Now + Patience;
+            while (!RenewalFailed() && DateTime.Now < until)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(RenewalFailed());
             Environment.SetEnvironmentVariable("EVNOTOR_SERVER_URL", farm);
             Phone.Send("tab Lists");
             Assert.Contains("SplashPage", Phone.Send("tab Search"));

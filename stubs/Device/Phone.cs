@@ -14,6 +14,8 @@ using Android.Nfc;
 using Android.Nfc.Tech;
 using Android.OS;
 using Android.Views;
+using Prism;
+using Prism.Ioc;
 using Rg.Plugins.Popup.Services;
 using Telerik.XamarinForms.Common.Data;
 using Telerik.XamarinForms.DataControls;
@@ -21,6 +23,7 @@ using Telerik.XamarinForms.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using ZalveRia.Droid;
+using ZalveRia.Providers;
 
 namespace Device
 {
@@ -580,6 +583,9 @@ namespace Device
                 }
             }
 
+            var keyboard = RunOnMain(() => PrismApplicationBase.Current.Container.Resolve<IKeyboardProvider>(), rethrowAppErrors: true);
+            var searchTerm = keyboard.GetType().GetProperty("SearchTerm");
+            var term = searchTerm.GetValue(keyboard);
             foreach (var c in digits.Where(char.IsDigit))
             {
                 var code = Keycode.Num0 + (c - '0');
@@ -587,7 +593,15 @@ namespace Device
                 RunOnMain(() => activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Up, code)), rethrowAppErrors: true);
             }
 
-            Thread.Sleep(600);
+            // The wand's pause ends the term when the provider's timer sets a new SearchTerm; only then
+            // does the next input start a term of its own.
+            var watch = Stopwatch.StartNew();
+            while (ReferenceEquals(searchTerm.GetValue(keyboard), term) && watch.Elapsed < SettleTimeout)
+            {
+                Thread.Sleep(10);
+            }
+
+            Thread.Sleep(200);
         }
 
         private void Nfc(string text)

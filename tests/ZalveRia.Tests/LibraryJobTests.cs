@@ -52,8 +52,7 @@ namespace ZalveRia.Tests
 
             Assert.Equal(sent, received.ToArray());
             Assert.Equal(new[] { 40, 80, 100 }, uploads);
-            Assert.Equal(new[] { 40, 80 }, downloads.Take(2));
-            Assert.True(downloads.Last() >= 100);
+            Assert.Equal(new[] { 40, 80, 100 }, downloads);
             Assert.Equal(sent.Length, storage.GetBlobProperties(entity).Length);
             Assert.Contains(entity.BlobName, storage.GetBlobs("jobtests").OfType<CloudBlob>().Select(b => b.Name));
         }

@@ -1,5 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Evnotor.Mobile.CoreStandard.Consts;
 using Xunit;
 
 namespace ZalveRia.Tests
@@ -9,6 +13,8 @@ namespace ZalveRia.Tests
         [Fact]
         public void Start_shows_splash_with_version_then_login_page_after_three_seconds()
         {
+            // A new device starts a new app process, so the library's deploy parameters start anew too.
+            typeof(DeployParameters).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             var clock = Stopwatch.StartNew();
             var splash = Phone.Launch();
 
@@ -19,6 +25,9 @@ namespace ZalveRia.Tests
             Assert.Contains("[AccountEntry: ]", login);
             Assert.Contains("(Sign in)", login);
             Assert.Contains("(Forgot password)", login);
+            var log = File.ReadAllText(Directory.GetFiles(Path.Combine(DataDirectory, "files", "logs"), "*.log").Single());
+            Assert.Contains($"GET INITIATED {Environment.GetEnvironmentVariable("EVNOTOR_SERVER_URL")}files//application/6/storage/url", log);
+            Assert.DoesNotContain(".example", log);
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace Evnotor.Mobile.CoreStandard.Consts
 
         public TargetEnvironment Environment { get; private set; }
         /// <summary>
-        /// Until Init runs, these hold the development addresses.
+        /// Until Init runs, these hold the development addresses, or EVNOTOR_SERVER_URL's when it is set.
         /// </summary>
         public string EvnotorAutorizationBaseUrl = "https://service-development.example/auth/";
         public string EvnotorFarmsBaseUrl = "https://service-development.example/";
@@ -25,6 +25,7 @@ namespace Evnotor.Mobile.CoreStandard.Consts
 
         private DeployParameters()
         {           
+            ApplyServerUrl();
         }
 
         /// <summary>
@@ -133,6 +134,11 @@ namespace Evnotor.Mobile.CoreStandard.Consts
                     break;
             }
 
+            ApplyServerUrl();
+        }
+
+        void ApplyServerUrl()
+        {
             var serverUrl = System.Environment.GetEnvironmentVariable("EVNOTOR_SERVER_URL");
             if (!string.IsNullOrEmpty(serverUrl))
             {

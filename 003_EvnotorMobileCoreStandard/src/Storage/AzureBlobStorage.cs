@@ -485,10 +485,8 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                             await cloudBlockBlob.DownloadRangeToStreamAsync(fileStream, offset, blockSize, accessCondition,
                                 blobRequestOptions, operationContext, cancellationToken);
 
-                            // Offset steps by a full block even when the last range is shorter, so
-                            // the percent can exceed 100; a 1.5 MiB blob reports 66 then 133.
                             offset += blockSize;
-                            var percent = (int)((offset * 1.0 / bytesToRead) * 100.0);
+                            var percent = (int)((Math.Min(offset, bytesToRead) * 1.0 / bytesToRead) * 100.0);
 
                             if (percent != progressPercentage)
                             {
@@ -542,7 +540,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                             blobRequestOptions, operationContext, cancellationToken);
 
                         offset += blockSize;
-                        var percent = (int)((offset * 1.0 / bytesToRead) * 100.0);
+                        var percent = (int)((Math.Min(offset, bytesToRead) * 1.0 / bytesToRead) * 100.0);
 
                         if (percent != progressPercentage)
                         {

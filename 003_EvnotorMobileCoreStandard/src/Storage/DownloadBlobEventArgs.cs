@@ -1,7 +1,7 @@
 namespace Evnotor.Mobile.CoreStandard.Storage
 {
     /// <summary>
-    /// Percent is a whole number and can exceed 100 on the last block.
+    /// Percent is a whole number; the last block reports 100.
     /// </summary>
     public class DownloadBlobEventArgs
     {

@@ -111,6 +111,11 @@ namespace ZalveRia.Tests
             Assert.True(result);
             Assert.Equal("/auth/login", _request.RawUrl);
             Assert.Contains("\"password\":\"secret\"", _body);
+
+            answer = Answer(200, "Saved");
+            await new HttpService(null).Post(_url, "event/bcs", new { Score = 3 });
+            await answer;
+            Assert.Equal("{\"score\":3}", _body);
         }
 
         [Fact]

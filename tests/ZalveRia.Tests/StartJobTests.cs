@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Evnotor.Mobile.CoreStandard.Consts;
 using Xunit;
 
@@ -25,9 +26,16 @@ namespace ZalveRia.Tests
             Assert.Contains("[AccountEntry: ]", login);
             Assert.Contains("(Sign in)", login);
             Assert.Contains("(Forgot password)", login);
-            var log = File.ReadAllText(Directory.GetFiles(Path.Combine(DataDirectory, "files", "logs"), "*.log").Single());
+            var log = "";
+            while (!log.Contains("log files were found for upload") && clock.Elapsed < Patience)
+            {
+                Thread.Sleep(100);
+                log = File.ReadAllText(Directory.GetFiles(Path.Combine(DataDirectory, "files", "logs"), "*.log").Single());
+            }
             Assert.Contains($"GET INITIATED {Environment.GetEnvironmentVariable("EVNOTOR_SERVER_URL")}files//application/6/storage/url", log);
             Assert.DoesNotContain(".example", log);
+            Assert.Contains("Results for Get Storage Connection String with applicationID:6: received", log);
+            Assert.DoesNotContain("sig=", log);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace Evnotor.Mobile.CoreStandard.Services
                 var toReturn = await _httpService.Get<string>(
                         DeployParameters.Instance.EvnotorCloudStorageBaseUrl, $"application/{applicationID}/storage/url")
                     .ConfigureAwait(false);
-                _loggingService?.ReportVerbose("Local Services", $"Results for Get Storage Connection String with applicationID:{applicationID} = {toReturn}");
+                _loggingService?.ReportVerbose("Local Services", $"Results for Get Storage Connection String with applicationID:{applicationID}: {(string.IsNullOrEmpty(toReturn) ? "none" : "received")}");
                 return toReturn;
 
             }

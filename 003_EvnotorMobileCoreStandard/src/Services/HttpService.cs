@@ -139,6 +139,12 @@ namespace Evnotor.Mobile.CoreStandard.Services
 
                 result?.EnsureSuccessStatusCode();
 
+                // The no-result Post asks for the response itself, so its body is not parsed.
+                if (typeof(TR) == typeof(HttpResponseMessage))
+                {
+                    return (TR)(object)result;
+                }
+
                 // ReadAsStreamAsync returns a task, which is only null here when result is null;
                 // an empty body still reaches the deserializer, which yields default(TR).
                 if (result?.Content.ReadAsStreamAsync() == null)
@@ -217,6 +223,10 @@ namespace Evnotor.Mobile.CoreStandard.Services
                 {
                     _loggerProvider?.ReportError("HTTP Service", e);
                     throw;
+                }
+                finally
+                {
+                    result.Dispose();
                 }
             }
             catch (Exception e)

@@ -319,7 +319,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
             {
                 if (!string.IsNullOrWhiteSpace(inputFilePath))
                 {
-                    using (var fileStream = new FileStream(inputFilePath, FileMode.Open))
+                    using (var fileStream = new FileStream(inputFilePath, FileMode.Open, FileAccess.Read))
                     {
                         // Sends the file as 1 MiB blocks and then commits the list. A 2.5 MiB file
                         // takes three PutBlock calls and reports 40, 80 and 100 percent.
@@ -450,8 +450,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
         }
 
         /// <summary>
-        /// Writes to blobPath/blobName. OpenWrite does not truncate, so a shorter blob leaves old
-        /// bytes at the end of an existing file.
+        /// Writes to blobPath/blobName, replacing an existing file.
         /// </summary>
         private async Task<CloudConsts.BlobStorageCompletionStatus> DownloadBlobAsync(string containerName, string blobName,
             string blobPath, CancellationToken cancellationToken = default(CancellationToken))
@@ -466,7 +465,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                 {
                     var cloudBlockBlob = GetBlob(containerName, blobName);
 
-                    using (var fileStream = File.OpenWrite(blobFilePath))
+                    using (var fileStream = File.Create(blobFilePath))
                     {
                         // Fetches attributes so Properties.Length holds the real size; without
                         // this call the size is unknown before downloading.

@@ -144,6 +144,7 @@ namespace ZalveRia.Tests
             SignIn();
             Open("1004", 6);
             Assert.Contains("(Save) disabled", Phone.Screen());
+            Assert.Contains("(Save) disabled", Phone.Send("type NewGroup 7a"));
             Phone.Send("type NewGroup 7");
             relay.Stop();
             Phone.Send("tap Save");
@@ -159,6 +160,9 @@ namespace ZalveRia.Tests
         {
             SignIn();
             Open("3101", 7);
+            Phone.Send("nfc Evnotor_V1_ValderoCollar_20777");
+            Phone.WaitFor("[PassiveTag: 20777]", Patience);
+            Phone.Send("type PassiveTag");
             Assert.Contains("Invalid number of digits\nRemove current tag\n[RemoveActiveTag: off]\n(Save) disabled", Do("item TagTypes 1", "type ActiveTag 12a"));
             Phone.Send("nfc Evnotor_V1_ValderoCollar_20777");
             Phone.WaitFor("[ActiveTag: 20777]", Patience);
@@ -259,6 +263,8 @@ namespace ZalveRia.Tests
             Run(new BaseAction { AnimalId = 4003 }, new BcsAction { AnimalId = 4003, Bcs = 2.75 });
             Assert.True(vm.IsSuccess && !vm.HasError);
             Assert.Contains("\"bcs\":2.75", Server("4003"));
+            Run(new BaseAction { AnimalId = 4003 });
+            Assert.True(vm.HasError && !vm.IsSuccess);
         }
 
         [Fact]

@@ -30,11 +30,15 @@ namespace ZalveRia.Services
 
             try
             {
-                var stream = EmbeddedResourcesHelper.GetEmbeddedResourceStream(GetType().GetTypeInfo().Assembly, "NLog.config");
-
-                if (stream != null)
+                using (var stream = EmbeddedResourcesHelper.GetEmbeddedResourceStream(GetType().GetTypeInfo().Assembly, "NLog.config"))
                 {
-                    LogManager.Configuration = new XmlLoggingConfiguration(XmlReader.Create(stream), "NLog.config");
+                    if (stream != null)
+                    {
+                        using (var reader = XmlReader.Create(stream))
+                        {
+                            LogManager.Configuration = new XmlLoggingConfiguration(reader, "NLog.config");
+                        }
+                    }
                 }
             }
             catch (Exception ex)

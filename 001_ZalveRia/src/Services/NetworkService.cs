@@ -365,7 +365,7 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<SystemCodeModel>>(serviceUrl, "code", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get system codes: {response.Count} codes. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetCodes));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get system codes: {response?.Count} codes. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetCodes));
 
                 return response;
             }
@@ -396,7 +396,7 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<User>>(serviceUrl, $"user?usertype={UserType.Veterinarian}", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get veterinarians list: {response.Count} veterinarians. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVeterinars));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get veterinarians list: {response?.Count} veterinarians. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVeterinars));
 
                 return response;
             }
@@ -426,7 +426,7 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<User>>(serviceUrl, $"user?usertype={UserType.Breeder}", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get breeders list: {response.Count} veterinars. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBreeders));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get breeders list: {response?.Count} breeders. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBreeders));
 
                 return response;
             }
@@ -455,7 +455,7 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<Bull>>(serviceUrl, $"bull", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get bulls list: {response.Count} bulls. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBulls));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get bulls list: {response?.Count} bulls. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBulls));
 
                 return response;
             }

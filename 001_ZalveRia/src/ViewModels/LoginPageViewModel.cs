@@ -121,6 +121,8 @@ namespace ZalveRia.ViewModels
             try
             {
                 isSuccess = await _loginService.TryLogin(AccountName, Password);
+                // A sign-in that ends without an identity and without an error was refused.
+                httpStatusCode = isSuccess ? HttpStatusCode.OK : HttpStatusCode.Unauthorized;
             }
             catch (Exception e)
             {

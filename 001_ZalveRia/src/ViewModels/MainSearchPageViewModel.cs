@@ -350,7 +350,7 @@ namespace ZalveRia.ViewModels
 
                 // When no animals are loaded the user is told about the connection, a reload is
                 // tried, and the search text is cleared if it still yields nothing. IsBusy is set
-                // here but never cleared on this path.
+                // here and cleared by the reload's AnimalsLoadingCompletedEvent.
                 if (!_animalService.HasAnimals)
                 {
                     await DialogService.DisplayConnectionErrorMsgAsync(IsNotConnected);

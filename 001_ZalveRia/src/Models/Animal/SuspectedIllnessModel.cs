@@ -82,11 +82,11 @@ namespace ZalveRia.Models.Animal
         #region Overrides
 
         /// <summary>
-        /// Always false, so an instance never equals anything, itself included.
+        /// Only the same instance is equal, so two rows for one animal stay apart.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return false;
+            return ReferenceEquals(this, obj);
         }
 
         #endregion

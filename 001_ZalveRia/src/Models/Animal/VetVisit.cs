@@ -27,11 +27,11 @@ namespace ZalveRia.Models.Animal
         #region Overrides
 
         /// <summary>
-        /// Always false, so list lookups and removals by value never match an instance.
+        /// Only the same instance is equal, so two rows for one animal stay apart.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return false;
+            return ReferenceEquals(this, obj);
         }
 
         #endregion

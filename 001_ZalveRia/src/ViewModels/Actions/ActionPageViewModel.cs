@@ -168,13 +168,14 @@ namespace ZalveRia.ViewModels.Actions
 
         /// <summary>
         /// Saves each action in order; one failure does not stop the rest. The page counts as a
-        /// success if any save in _saveActionsResults succeeded, including one from an earlier
-        /// call. An empty or null list does nothing and starts no timer.
+        /// success if any save of this call succeeded. An empty or null list does nothing and
+        /// starts no timer.
         /// </summary>
         public async Task SaveActionAsync(List<BaseAction> actions, object additionalInfo = null)
         {
             //to avoid tap on close
             _continued = false;
+            _saveActionsResults.Clear();
 
             if (actions != null && actions.Count > 0)
             {

@@ -75,7 +75,7 @@ namespace ZalveRia.ViewModels.Actions
         void Validate()
         {
             // Validate properties
-            IsValid = _newGroup.Validate();
+            IsValid = _newGroup.Validate() && int.TryParse(NewGroup.Value, out _);
         }
 
         async System.Threading.Tasks.Task OnSaveGroupChangeActionCommand()
@@ -108,7 +108,7 @@ namespace ZalveRia.ViewModels.Actions
 
         void AddValidations()
         {
-            // The only rule is non-empty, so any text, numeric or not, is accepted.
+            // The only rule is non-empty; Validate also needs a whole number before saving.
             _newGroup.Validations.Add(new IsNotNullOrEmptyRule<string>{ ValidationMessage = "New group should not be empty" });
         }
     }

@@ -78,7 +78,6 @@ namespace ZalveRia.ViewModels.Actions
 			_nfcProvider = nfcProvider;
 			Init();
 			RegisterCommands();
-			HandleSubscriptions();
 		}
 
 		private void Init()
@@ -106,7 +105,7 @@ namespace ZalveRia.ViewModels.Actions
 			}
 			// NFC events can be raised off the UI thread, and the tag view model feeds bindings,
 			// so the update is marshalled to the main thread.
-			Device.BeginInvokeOnMainThread(() => { ValderoTagVM.OnNewTagFromNfc(str); });
+			Device.BeginInvokeOnMainThread(() => { (SelectedTagType == Models.Actions.TagType.Active ? ValderoTagVM : PassiveTagVM).OnNewTagFromNfc(str); });
 		}
 
 		private void HandleSubscriptions(bool unsubscribe = false)
@@ -172,6 +171,7 @@ namespace ZalveRia.ViewModels.Actions
 
 			// Nothing can be saved until an edit raises Changed and passes validation.
 			IsValid = false;
+			HandleSubscriptions();
 			base.OnNavigatedTo(parameters);
 		}
 

@@ -18,6 +18,7 @@ namespace ZalveRia.Droid.Providers
     internal class AndroidKeyboardProvider : IKeyboardProvider
     {
         private readonly Timer _timer;
+        private readonly object _termLock = new object();
         private string _newSearchTerm;
         private bool _toDelete;
         public event EventHandler<string> KeyDownEvent;
@@ -45,18 +46,23 @@ namespace ZalveRia.Droid.Providers
                     return;
                 }
 
-                // The first key after a pause starts a fresh term instead of appending to the last
-                // one.
-                if (_toDelete)
+                // A key that arrives while the pause is being handled waits for it, so it starts
+                // the next term.
+                lock (_termLock)
                 {
-                    _toDelete = false;
-                    _newSearchTerm = string.Empty;
-                }
+                    // The first key after a pause starts a fresh term instead of appending to the
+                    // last one.
+                    if (_toDelete)
+                    {
+                        _toDelete = false;
+                        _newSearchTerm = string.Empty;
+                    }
 
-                _newSearchTerm += input.ToString();
-                // Restarting on every key means only a 400 ms gap ends the term.
-                _timer.Stop();
-                _timer.Start();
+                    _newSearchTerm += input.ToString();
+                    // Restarting on every key means only a 400 ms gap ends the term.
+                    _timer.Stop();
+                    _timer.Start();
+                }
             }
             catch (Exception)
             {
@@ -68,15 +74,18 @@ namespace ZalveRia.Droid.Providers
         {
             try
             {
-                SearchTerm = _newSearchTerm;
-                // Terms of four characters or fewer are stored in SearchTerm but not raised.
-                if (SearchTerm?.Length > 4)
+                lock (_termLock)
                 {
-                    KeyDownEvent?.Invoke(this, SearchTerm);
-                }
+                    SearchTerm = _newSearchTerm;
+                    // Terms of four characters or fewer are stored in SearchTerm but not raised.
+                    if (SearchTerm?.Length > 4)
+                    {
+                        KeyDownEvent?.Invoke(this, SearchTerm);
+                    }
 
-                _toDelete = true;
-                _timer.Stop();
+                    _toDelete = true;
+                    _timer.Stop();
+                }
             }
             catch (Exception)
             {

@@ -9,7 +9,7 @@ using System.Net.Http;
 using Evnotor.Mobile.CoreStandard;
 using Evnotor.Mobile.CoreStandard.Consts;
 using Evnotor.Mobile.CoreStandard.Enums;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Evnotor.Mobile.CoreStandard.Helpers;
 using Evnotor.Mobile.CoreStandard.Providers;
 using Evnotor.Mobile.CoreStandard.Services;
@@ -131,8 +131,8 @@ first.App = "example";
 dynamic second = new ExpandoObject();
 second.App = "example";
 second.Screen = "Start";
-Show("DynamicExtentions.Union / Concat", () => $"{Enumerable.Count(DynamicExtentions.Union(first, second))} / {Enumerable.Count(DynamicExtentions.Concat(first, second))}");
-Show("DynamicExtentions.UnionToDictionary", () => ((IDictionary<string, string>)DynamicExtentions.UnionToDictionary(first, second)).AsString(" "));
+Show("DynamicExtensions.Union / Concat", () => $"{Enumerable.Count(DynamicExtensions.Union(first, second))} / {Enumerable.Count(DynamicExtensions.Concat(first, second))}");
+Show("DynamicExtensions.UnionToDictionary", () => ((IDictionary<string, string>)DynamicExtensions.UnionToDictionary(first, second)).AsString(" "));
 
 Show("ToShortString", () => string.Join(" ", Enum.GetValues<TargetEnvironment>().Select(e => $"{e}={e.ToShortString()}")));
 try

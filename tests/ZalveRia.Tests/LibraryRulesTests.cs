@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Evnotor.Mobile.CoreStandard;
 using Evnotor.Mobile.CoreStandard.Consts;
 using Evnotor.Mobile.CoreStandard.Enums;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Evnotor.Mobile.CoreStandard.Providers;
 using Evnotor.Mobile.CoreStandard.Services;
 using Xunit;
@@ -183,10 +183,10 @@ namespace ZalveRia.Tests
             dynamic conflicting = new ExpandoObject();
             conflicting.App = "Other";
 
-            IDictionary<string, string> union = DynamicExtentions.UnionToDictionary(first, same);
+            IDictionary<string, string> union = DynamicExtensions.UnionToDictionary(first, same);
             Assert.Equal(2, union.Count);
             Assert.Equal("Login", union["Screen"]);
-            Assert.Throws<ArgumentException>(() => DynamicExtentions.UnionToDictionary(first, conflicting));
+            Assert.Throws<ArgumentException>(() => DynamicExtensions.UnionToDictionary(first, conflicting));
         }
     }
 }

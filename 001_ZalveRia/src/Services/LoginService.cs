@@ -4,7 +4,7 @@ using Prism.Events;
 using Xamarin.Forms;
 using ZalveRia.Events;
 using Evnotor.Mobile.CoreStandard.Consts;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Evnotor.Mobile.CoreStandard.Services;
 using ZalveRia.Models;
 

@@ -16,7 +16,7 @@ using ZalveRia.Resources.Translations;
 using ZalveRia.Services;
 using ZalveRia.Services.Analytics;
 using Microsoft.CSharp.RuntimeBinder;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;

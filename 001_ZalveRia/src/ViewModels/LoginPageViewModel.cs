@@ -6,7 +6,7 @@ using ZalveRia.Enums;
 using ZalveRia.Resources.Translations;
 using ZalveRia.Services;
 using ZalveRia.Views.Popups;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Prism.Navigation;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;

@@ -5,7 +5,7 @@ using ZalveRia.Resources.Translations;
 using ZalveRia.Services;
 using ZalveRia.Services.Analytics;
 using Evnotor.Mobile.CoreStandard.Consts;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Evnotor.Mobile.CoreStandard.Services;
 using Prism.Navigation;
 using Xamarin.Forms;

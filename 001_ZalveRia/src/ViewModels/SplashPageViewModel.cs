@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using ZalveRia.Enums;
 using ZalveRia.Services;
 using ZalveRia.Services.Analytics;
-using Evnotor.Mobile.CoreStandard.Extenstions;
+using Evnotor.Mobile.CoreStandard.Extensions;
 using Prism.Navigation;
 using Xamarin.Essentials;
 

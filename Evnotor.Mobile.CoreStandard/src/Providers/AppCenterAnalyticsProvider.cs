@@ -183,7 +183,7 @@ namespace Evnotor.Mobile.CoreStandard.Providers
                 }
                 // Each value is sent as its ToString() text, so a null property value makes this
                 // throw.
-                IDictionary<string, string> customEventProperties = DynamicExtentions.UnionToDictionary(CustomEventProperties, baseAnalyticsEvent.Properties); // Union both dynamic objects properties
+                IDictionary<string, string> customEventProperties = DynamicExtensions.UnionToDictionary(CustomEventProperties, baseAnalyticsEvent.Properties); // Union both dynamic objects properties
                 Analytics.TrackEvent(baseAnalyticsEvent.Name, customEventProperties); // Name; Properties
             }
             catch (Exception exception)
@@ -202,7 +202,7 @@ namespace Evnotor.Mobile.CoreStandard.Providers
                 }
                 // Same merge rules as in TrackEvent: equal keys need equal values and no value may
                 // be null.
-                IDictionary<string, string> customEventProperties = DynamicExtentions.UnionToDictionary(CustomEventProperties, baseAnalyticsError.Properties); // Union both dynamic objects properties
+                IDictionary<string, string> customEventProperties = DynamicExtensions.UnionToDictionary(CustomEventProperties, baseAnalyticsError.Properties); // Union both dynamic objects properties
                 // The error is sent with no attachments.
                 Crashes.TrackError(baseAnalyticsError.Exception, customEventProperties, new ErrorAttachmentLog[] { }); //Exception; Properties; Attachments
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 
-namespace Evnotor.Mobile.CoreStandard.Extenstions
+namespace Evnotor.Mobile.CoreStandard.Extensions
 {
     public static class CollectionsExtensionMethods
     {

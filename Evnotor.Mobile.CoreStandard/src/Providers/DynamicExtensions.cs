@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Evnotor.Mobile.CoreStandard.Providers
 {
-    public static class DynamicExtentions
+    public static class DynamicExtensions
     {
         public static dynamic Union(ExpandoObject first, ExpandoObject second)
         {

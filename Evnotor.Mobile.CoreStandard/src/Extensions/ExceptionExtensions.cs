@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 
-namespace Evnotor.Mobile.CoreStandard.Extenstions
+namespace Evnotor.Mobile.CoreStandard.Extensions
 {
     public static class ExceptionExtensions
     {

@@ -1,7 +1,7 @@
 using System;
 using Evnotor.Mobile.CoreStandard.Enums;
 
-namespace Evnotor.Mobile.CoreStandard.Extenstions
+namespace Evnotor.Mobile.CoreStandard.Extensions
 {
     public static class EnumExtensions
     {

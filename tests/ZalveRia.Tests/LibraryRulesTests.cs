@@ -40,7 +40,7 @@ namespace ZalveRia.Tests
             Assert.Equal(expectedName, deploy.Init(userName));
             Assert.Equal(expected, deploy.Environment);
             Assert.Equal(farmsUrl, deploy.EvnotorFarmsBaseUrl);
-            Assert.Equal(farmsUrl + "auth/", deploy.EvnotorAutorizationBaseUrl);
+            Assert.Equal(farmsUrl + "auth/", deploy.EvnotorAuthorizationBaseUrl);
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace ZalveRia.Tests
 
             Assert.Equal("user", deploy.Init("user@beta"));
             Assert.Equal(TargetEnvironment.Beta, deploy.Environment);
-            Assert.Equal("http://127.0.0.1:5080/auth/", deploy.EvnotorAutorizationBaseUrl);
+            Assert.Equal("http://127.0.0.1:5080/auth/", deploy.EvnotorAuthorizationBaseUrl);
             Assert.Equal("http://127.0.0.1:5080/", deploy.EvnotorFarmsBaseUrl);
             Assert.Equal("http://127.0.0.1:5080/files/", deploy.EvnotorCloudStorageBaseUrl);
         }

@@ -19,7 +19,7 @@ namespace Evnotor.Mobile.CoreStandard.Consts
         /// <summary>
         /// Until Init runs, these hold the development addresses, or EVNOTOR_SERVER_URL's when it is set.
         /// </summary>
-        public string EvnotorAutorizationBaseUrl = "https://service-development.example/auth/";
+        public string EvnotorAuthorizationBaseUrl = "https://service-development.example/auth/";
         public string EvnotorFarmsBaseUrl = "https://service-development.example/";
         public string EvnotorCloudStorageBaseUrl = "https://files-development.example/";
 
@@ -97,38 +97,38 @@ namespace Evnotor.Mobile.CoreStandard.Consts
             switch (Environment)
             {
                 case TargetEnvironment.Alpha:
-                    EvnotorAutorizationBaseUrl = "https://service-alpha.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service-alpha.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service-alpha.example/";
                     EvnotorCloudStorageBaseUrl = "https://files-alpha.example/";
                     break;
                 case TargetEnvironment.Beta:
-                    EvnotorAutorizationBaseUrl = "https://service-beta.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service-beta.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service-beta.example/";
                     EvnotorCloudStorageBaseUrl = "https://files-beta.example/";
                     break;
                 case TargetEnvironment.Development:
-                    EvnotorAutorizationBaseUrl = "https://service-development.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service-development.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service-development.example/";
                     EvnotorCloudStorageBaseUrl = "https://files-development.example/";
                     break;
                 case TargetEnvironment.QA:
-                    EvnotorAutorizationBaseUrl = "https://service-qa.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service-qa.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service-qa.example/";
                     EvnotorCloudStorageBaseUrl = "https://files-qa.example/";
                     break;
                 case TargetEnvironment.Production:
-                    EvnotorAutorizationBaseUrl = "https://service.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service.example/";
                     EvnotorCloudStorageBaseUrl = "https://files.example/";
                     break;
                 case TargetEnvironment.Integration:
-                    EvnotorAutorizationBaseUrl = "https://service-Integration.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service-Integration.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service-Integration.example/";
                     EvnotorCloudStorageBaseUrl = "https://files-integration.example/";
                     break;
                 // Any other value falls back to the development addresses.
                 default:
-                    EvnotorAutorizationBaseUrl = "https://service-development.example/auth/";
+                    EvnotorAuthorizationBaseUrl = "https://service-development.example/auth/";
                     EvnotorFarmsBaseUrl = "https://service-development.example/";
                     EvnotorCloudStorageBaseUrl = "https://files-development.example/";
                     break;
@@ -142,7 +142,7 @@ namespace Evnotor.Mobile.CoreStandard.Consts
             var serverUrl = System.Environment.GetEnvironmentVariable("EVNOTOR_SERVER_URL");
             if (!string.IsNullOrEmpty(serverUrl))
             {
-                EvnotorAutorizationBaseUrl = serverUrl + "auth/";
+                EvnotorAuthorizationBaseUrl = serverUrl + "auth/";
                 EvnotorFarmsBaseUrl = serverUrl;
                 EvnotorCloudStorageBaseUrl = serverUrl + "files/";
             }

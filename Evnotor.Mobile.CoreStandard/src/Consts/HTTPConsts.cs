@@ -9,7 +9,7 @@ namespace Evnotor.Mobile.CoreStandard.Consts
         /// Unused is the placeholder status for when no real HTTP status is known; check for it
         /// before treating a stored status as a server reply.
         /// </summary>
-        public const System.Net.HttpStatusCode DefualtHttpStatusCode = System.Net.HttpStatusCode.Unused;
+        public const System.Net.HttpStatusCode DefaultHttpStatusCode = System.Net.HttpStatusCode.Unused;
         /// <summary>
         /// Stored as a double so it can be passed straight to TimeSpan.FromSeconds.
         /// </summary>

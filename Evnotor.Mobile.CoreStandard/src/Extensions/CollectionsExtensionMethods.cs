@@ -76,8 +76,8 @@ namespace Evnotor.Mobile.CoreStandard.Extensions
             return source;
         }
 
-        public static string AsString<T>(this IEnumerable<T> enumearable) => string.Join(",", enumearable.Select(elem => elem.ToString()));
-        public static string AsString<T>(this IEnumerable<T> enumearable, string separator) => string.Join(separator, enumearable.Select(elem => elem.ToString()));
+        public static string AsString<T>(this IEnumerable<T> enumerable) => string.Join(",", enumerable.Select(elem => elem.ToString()));
+        public static string AsString<T>(this IEnumerable<T> enumerable, string separator) => string.Join(separator, enumerable.Select(elem => elem.ToString()));
         
     }
 }

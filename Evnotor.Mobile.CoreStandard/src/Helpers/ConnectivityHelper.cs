@@ -22,9 +22,9 @@ namespace Evnotor.Mobile.CoreStandard.Helpers
         /// Timeout is in milliseconds, 5000 by default. IsRemoteReachable also checks a port, 80 by
         /// default.
         /// </summary>
-        public static Task<bool> IsReachable(string host, int msTimout = 5000)
+        public static Task<bool> IsReachable(string host, int msTimeout = 5000)
         {
-            return CrossConnectivity.Current.IsReachable(host, msTimout);
+            return CrossConnectivity.Current.IsReachable(host, msTimeout);
         }
 
         public static Task<bool> IsRemoteReachable(string host, int port = 80, int msTimeout = 5000)

@@ -41,7 +41,7 @@ namespace Evnotor.Mobile.CoreStandard.Services
             };
             // Failures from HttpService are rethrown after logging and are not caught here, so
             // callers must handle HTTP and network errors.
-            var resultsToReturn = await _httpService.Post<LoginRequest, UserIdentity>(DeployParameters.Instance.EvnotorAutorizationBaseUrl,
+            var resultsToReturn = await _httpService.Post<LoginRequest, UserIdentity>(DeployParameters.Instance.EvnotorAuthorizationBaseUrl,
                     "login", toSend)
                 .ConfigureAwait(false);
             _loggingService?.ReportVerbose("Local Services", $"Results for login with user name:{username} = {resultsToReturn}");

@@ -45,14 +45,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                 if (!string.IsNullOrWhiteSpace(connectionString))
                 {
                     var storageAccount = CloudStorageAccount.Parse(connectionString);
-                    var policy = new SharedAccessBlobPolicy
-                    {
-                        Permissions = SharedAccessBlobPermissions.Create,
-                        SharedAccessStartTime = DateTimeOffset.Now,
-                        SharedAccessExpiryTime = DateTimeOffset.Now.AddMinutes(5)
-                    };
-
-                    var policy2 = new SharedAccessAccountPolicy
+                    var policy = new SharedAccessAccountPolicy
                     {
                         Permissions = SharedAccessAccountPermissions.Create,
                         SharedAccessStartTime = DateTimeOffset.Now,
@@ -61,7 +54,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                     
                     // The generated signature is discarded, so the client uses the account
                     // credentials from the connection string.
-                    storageAccount.GetSharedAccessSignature(policy2);
+                    storageAccount.GetSharedAccessSignature(policy);
                     azureBlobStorage = new AzureBlobStorage(storageAccount.CreateCloudBlobClient());
 
                 }
@@ -298,8 +291,8 @@ namespace Evnotor.Mobile.CoreStandard.Storage
             {
                 if (await IsContainerValid(storageEntity.ContainerName, checkIfContainerExist, createContainerIfNotExist))
                 {
-                    var cloudBlobBlock = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
-                    return await UploadBlobAsync(cloudBlobBlock, inputFilePath, cancellationToken);
+                    var cloudBlockBlob = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
+                    return await UploadBlobAsync(cloudBlockBlob, inputFilePath, cancellationToken);
                 }
             }
             catch (Exception)
@@ -380,10 +373,10 @@ namespace Evnotor.Mobile.CoreStandard.Storage
             return result;
         }
 
-        private void RaiseUploadBlobEvent(int p)
+        private void RaiseUploadBlobEvent(int percent)
         {
             // Sender is always null; handlers cannot tell which instance raised the event.
-            OnUploadBlobEvent?.Invoke(null, new UploadBlobEventArgs(p));
+            OnUploadBlobEvent?.Invoke(null, new UploadBlobEventArgs(percent));
         }
 
         /// <summary>
@@ -570,9 +563,9 @@ namespace Evnotor.Mobile.CoreStandard.Storage
 
             try
             {
-                var targetCloudBlockClob = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
-                targetCloudBlockClob.FetchAttributesAsync().Wait();
-                blobProperties = targetCloudBlockClob.Properties;
+                var targetCloudBlockBlob = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
+                targetCloudBlockBlob.FetchAttributesAsync().Wait();
+                blobProperties = targetCloudBlockBlob.Properties;
             }
             catch (Exception)
             { }

@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Evnotor.Mobile.CoreStandard.Consts;
 using Evnotor.Mobile.CoreStandard.Helpers;
 using Evnotor.Mobile.CoreStandard.Providers;
 using Newtonsoft.Json;
@@ -67,7 +68,7 @@ namespace Evnotor.Mobile.CoreStandard.Services
 
             _client = new HttpClient(handler)
             {
-                Timeout = TimeSpan.FromSeconds(60),
+                Timeout = TimeSpan.FromSeconds(HTTPConsts.TimeoutInSeconds),
             };
 
             _client.DefaultRequestHeaders.CacheControl =

@@ -273,9 +273,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
         public async Task<bool> BlobExistsAsync(string containerName, string blobName)
         {
             var blobReference = GetBlob(containerName, blobName);
-            var result = await blobReference.ExistsAsync();
-
-            return result;
+            return await blobReference.ExistsAsync();
         }
 
         /// <summary>
@@ -316,7 +314,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                     {
                         // Sends the file as 1 MiB blocks and then commits the list. A 2.5 MiB file
                         // takes three PutBlock calls and reports 40, 80 and 100 percent.
-                        int blockSize = 1024 * 1024;
+                        int blockSize = CloudConsts.BlockSize;
                         int bytesRead = 0;
                         ulong totalBytesRead = 0;
                         int progressPercentage = -1;
@@ -346,7 +344,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                             totalBytesRead += (ulong)bytesRead;
                             // Integer truncation plus the change check means one event per
                             // distinct percent. An empty file sends no blocks and raises no event.
-                            var percentFile = (int)(((double)totalBytesRead / (double)fileStream.Length) * 100.0);
+                            var percentFile = (int)(((double)totalBytesRead / fileStream.Length) * 100.0);
                             if (percentFile != progressPercentage)
                             {
                                 progressPercentage = percentFile;
@@ -395,7 +393,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                 {
                     var cloudBlockBlob = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
 
-                    int blockSize = 1024 * 1024;
+                    int blockSize = CloudConsts.BlockSize;
                     int bytesRead = 0;
                     ulong totalBytesRead = 0;
                     int progressPercentage = -1;
@@ -419,7 +417,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                         }
 
                         totalBytesRead += (ulong)bytesRead;
-                        var percentFile = (int)(((double)totalBytesRead / (double)blobContentsStream.Length) * 100.0);
+                        var percentFile = (int)(((double)totalBytesRead / blobContentsStream.Length) * 100.0);
                         if (percentFile != progressPercentage)
                         {
                             progressPercentage = percentFile;
@@ -464,7 +462,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                         // this call the size is unknown before downloading.
                         await cloudBlockBlob.FetchAttributesAsync();
                         long offset = 0;
-                        long blockSize = 1024 * 1024;
+                        long blockSize = CloudConsts.BlockSize;
                         long bytesToRead = cloudBlockBlob.Properties.Length;
                         int progressPercentage = -1;
 
@@ -518,7 +516,7 @@ namespace Evnotor.Mobile.CoreStandard.Storage
                     var cloudBlockBlob = GetBlob(storageEntity.ContainerName, storageEntity.BlobName);
                     await cloudBlockBlob.FetchAttributesAsync();
                     long offset = 0;
-                    long blockSize = 1024 * 1024;
+                    long blockSize = CloudConsts.BlockSize;
                     long bytesToRead = cloudBlockBlob.Properties.Length;
                     int progressPercentage = -1;
 

@@ -2,6 +2,6 @@ namespace ZalveRia.Services
 {
     public static class ErrorReportingLoggingParameters
     {
-        public const int LogToCrashiltyic = 200;
+        public const int LogToCrashlytics = 200;
     }
 }

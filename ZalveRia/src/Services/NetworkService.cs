@@ -57,7 +57,7 @@ namespace ZalveRia.Services
             {
                 // Logging happens before any settings are read, so a failure to read the settings
                 // still leaves a "Call to" line in the log before the error entry.
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get Active animals", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetActiveAnimals));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get Active animals", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetActiveAnimals));
 
                 // The URL and token are read fresh on every call rather than cached in the
                 // constructor. A settings change therefore applies to the next request without
@@ -76,7 +76,7 @@ namespace ZalveRia.Services
 
                 // response?.Count renders as an empty value in the message when the server returns
                 // null. That null result is still returned to the caller as is.
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get all active animals: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetActiveAnimals));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get all active animals: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetActiveAnimals));
 
                 return response;
             }
@@ -85,7 +85,7 @@ namespace ZalveRia.Services
                 // The error is reported here and then rethrown with a bare throw, which keeps the
                 // original stack trace. Callers therefore still see the exception and must handle
                 // it themselves.
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetActiveAnimals));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetActiveAnimals));
                 throw;
             }
         }
@@ -98,7 +98,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get animals for insemination", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalsForInsemination));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get animals for insemination", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetAnimalsForInsemination));
 
                 // Get the current service bus settings
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
@@ -109,13 +109,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<IList<InseminationAnimal>>(serviceUrl, $"animals/insemination", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get animals for insemination: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalsForInsemination));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get animals for insemination: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetAnimalsForInsemination));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalsForInsemination));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetAnimalsForInsemination));
                 throw;
             }
         }
@@ -128,7 +128,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get suspected sick animals", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSuspectedSickAnimals));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get suspected sick animals", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSuspectedSickAnimals));
 
                 // Get the current service bus settings
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
@@ -139,13 +139,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<IList<SuspectedSickAnimal>>(serviceUrl, $"animals/sick", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get suspected sick animals: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSuspectedSickAnimals));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get suspected sick animals: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSuspectedSickAnimals));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSuspectedSickAnimals));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSuspectedSickAnimals));
                 throw;
             }
         }
@@ -158,7 +158,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get sorted animals", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSortedAnimals));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get sorted animals", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSortedAnimals));
 
                 // Get the current service bus settings
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
@@ -169,13 +169,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<IList<SortedAnimal>>(serviceUrl, $"animals/sorted", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get sorted animals: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSortedAnimals));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get sorted animals: {response?.Count} animals.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSortedAnimals));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSortedAnimals));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSortedAnimals));
                 throw;
             }
         }
@@ -190,7 +190,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get animal info for animal id:{animalID}, status:{status}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalInfo));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get animal info for animal id:{animalID}, status:{status}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetAnimalInfo));
 
                 // Get the current service bus settings
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
@@ -206,13 +206,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<Models.Animal.AnimalInfo>(serviceUrl, action, null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get animal info: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalInfo));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get animal info: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetAnimalInfo));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetAnimalInfo));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetAnimalInfo));
                 throw;
             }
         }
@@ -225,7 +225,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get vet visits", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVetVisits));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get vet visits", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVetVisits));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -237,7 +237,7 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<IList<VetVisit>>(serviceUrl, "vetvisit", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get vet visit: {response?.Count} vet visits. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVetVisits));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get vet visit: {response?.Count} vet visits. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVetVisits));
 
                 // A null server answer yields an empty list, not null. Callers of this method can
                 // therefore always enumerate the result.
@@ -280,7 +280,7 @@ namespace ZalveRia.Services
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVetVisits));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVetVisits));
                 throw;
             }
         }
@@ -293,7 +293,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get the app settings", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSettings));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get the app settings", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSettings));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -305,13 +305,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<Models.Settings>(serviceUrl, "settings", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get app settings: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSettings));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get app settings: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSettings));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetSettings));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetSettings));
                 throw;
             }
         }
@@ -324,7 +324,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get vet action additional data", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVetActionAdditionalData));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get vet action additional data", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVetActionAdditionalData));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -336,13 +336,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<VetActionAdditionalData>(serviceUrl, "event/vet/additionaldata", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get vet action additional data: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVetActionAdditionalData));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get vet action additional data: {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVetActionAdditionalData));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVetActionAdditionalData));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVetActionAdditionalData));
                 throw;
             }
         }
@@ -355,7 +355,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get system codes", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetCodes));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get system codes", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetCodes));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -365,13 +365,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<SystemCodeModel>>(serviceUrl, "code", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get system codes: {response?.Count} codes. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetCodes));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get system codes: {response?.Count} codes. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetCodes));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetCodes));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetCodes));
                 throw;
             }
         }
@@ -384,7 +384,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get veterinars list", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVeterinars));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get veterinars list", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinars));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -396,13 +396,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<User>>(serviceUrl, $"user?usertype={UserType.Veterinarian}", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get veterinarians list: {response?.Count} veterinarians. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVeterinars));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get veterinarians list: {response?.Count} veterinarians. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinars));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetVeterinars));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinars));
                 throw;
             }
         }
@@ -415,7 +415,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get breeders list", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBreeders));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get breeders list", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetBreeders));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -426,13 +426,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<User>>(serviceUrl, $"user?usertype={UserType.Breeder}", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get breeders list: {response?.Count} breeders. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBreeders));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get breeders list: {response?.Count} breeders. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetBreeders));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBreeders));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetBreeders));
                 throw;
             }
         }
@@ -445,7 +445,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get bulls list", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBulls));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get bulls list", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetBulls));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -455,13 +455,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<Bull>>(serviceUrl, $"bull", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get bulls list: {response?.Count} bulls. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBulls));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get bulls list: {response?.Count} bulls. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetBulls));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(GetBulls));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetBulls));
                 throw;
             }
         }
@@ -478,7 +478,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save bcs action. animal id:{bcsAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveBcsAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save bcs action. animal id:{bcsAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveBcsAction));
 
                 // Get the current service bus settings
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
@@ -494,13 +494,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save bcs action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveBcsAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save bcs action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveBcsAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveBcsAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveBcsAction));
                 throw;
             }
         }
@@ -514,7 +514,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save bcs action. animal id:{changeGroupAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveChangeGroupAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save bcs action. animal id:{changeGroupAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveChangeGroupAction));
 
                 // Get the current service bus settings
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
@@ -529,13 +529,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save change group action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveChangeGroupAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save change group action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveChangeGroupAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveChangeGroupAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveChangeGroupAction));
                 throw;
             }
         }
@@ -549,7 +549,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save dry action. animal id:{dryAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveDryAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save dry action. animal id:{dryAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveDryAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -561,13 +561,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save dry action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveDryAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save dry action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveDryAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveDryAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveDryAction));
                 throw;
             }
         }
@@ -581,7 +581,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to sort action. animal id:{sortCodeRequest.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveSortCodeAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to sort action. animal id:{sortCodeRequest.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveSortCodeAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -595,13 +595,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save change group action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveSortCodeAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save change group action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveSortCodeAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveSortCodeAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveSortCodeAction));
                 throw;
             }
         }
@@ -615,7 +615,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to assign tag action. animal id:{tagAssignmentAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveTagAssignAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to assign tag action. animal id:{tagAssignmentAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveTagAssignAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -627,13 +627,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save tag assignment action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveTagAssignAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save tag assignment action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveTagAssignAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveTagAssignAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveTagAssignAction));
                 throw;
             }
         }
@@ -647,7 +647,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save vet action. animal id:{vetAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveVetAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save vet action. animal id:{vetAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveVetAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -659,13 +659,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save vet action = {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveVetAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save vet action = {response}. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveVetAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveVetAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveVetAction));
                 throw;
             }
         }
@@ -679,7 +679,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save code assign action. animal id:{codeAssignAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveCodeAssignAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save code assign action. animal id:{codeAssignAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveCodeAssignAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -691,13 +691,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save code assign action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveCodeAssignAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save code assign action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveCodeAssignAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveCodeAssignAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveCodeAssignAction));
                 throw;
             }
         }
@@ -712,7 +712,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save breeding action of type {inseminationType}. animal id:{breedingAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveBreedingAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save breeding action of type {inseminationType}. animal id:{breedingAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveBreedingAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -753,13 +753,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save code assign action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveBreedingAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save code assign action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveBreedingAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveBreedingAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveBreedingAction));
                 throw;
             }
         }
@@ -774,7 +774,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save pd chekc action of type {pdStatus}. animal id:{pdCheckAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SavePdCheckAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save pd chekc action of type {pdStatus}. animal id:{pdCheckAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SavePdCheckAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -807,13 +807,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save pd check action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SavePdCheckAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save pd check action = {response}.  Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SavePdCheckAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SavePdCheckAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SavePdCheckAction));
                 throw;
             }
         }
@@ -827,7 +827,7 @@ namespace ZalveRia.Services
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to save calving action. animal id:{calvingAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveCalvingAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to save calving action. animal id:{calvingAction.AnimalId}", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveCalvingAction));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -842,13 +842,13 @@ namespace ZalveRia.Services
 
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for save calving action = {response}.  .Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveCalvingAction));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for save calving action = {response}.  .Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveCalvingAction));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashiltyic, nameof(SaveCalvingAction));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(SaveCalvingAction));
                 throw;
             }
         }

@@ -61,9 +61,9 @@ namespace ZalveRia.Services
         /// This is async void, so any exception that escapes is not observed by the caller.
         /// Everything after the await stays inside the try.
         /// </summary>
-        private async void OnConnectivityChanged(bool connecting)
+        private async void OnConnectivityChanged(bool isConnected)
         {
-            if (!connecting)
+            if (!isConnected)
                 return;
 
             try
@@ -282,7 +282,7 @@ namespace ZalveRia.Services
             }
         }
 
-        public async Task<IList<InseminationAnimal>> GetAnimalForInsemminationList()
+        public async Task<IList<InseminationAnimal>> GetAnimalForInseminationList()
         {
             _loggingService?.ReportVerbose(_logCategory, "Request to get list of animals for insemination");
 
@@ -414,7 +414,7 @@ namespace ZalveRia.Services
             {
                 _loggingService?.ReportVerbose(_logCategory, "Request to get list of veterinars");
                 // A null reply is stored as null, replacing the empty list set by Clear.
-                Vets = await _networkService.GetVeterinars();
+                Vets = await _networkService.GetVeterinarians();
 
                 _loggingService?.ReportVerbose(_logCategory, "Request to get list of vets returned with " + (Vets != null ? $"{Vets.Count} veterinarians" : "Null"));
             }

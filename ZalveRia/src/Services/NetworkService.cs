@@ -380,11 +380,11 @@ namespace ZalveRia.Services
         /// Gets the veterinars.
         /// </summary>
         /// <returns>The veterinars.</returns>
-        public async Task<List<User>> GetVeterinars()
+        public async Task<List<User>> GetVeterinarians()
         {
             try
             {
-                _loggingService?.ReportVerbose(_logCategory, $"Call to Get veterinars list", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinars));
+                _loggingService?.ReportVerbose(_logCategory, $"Call to Get veterinars list", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinarians));
 
                 string serviceUrl = _localService.ServicebusSettings.ServiceUrl;
 
@@ -396,13 +396,13 @@ namespace ZalveRia.Services
                 var response = await _httpService.Get<List<User>>(serviceUrl, $"user?usertype={UserType.Veterinarian}", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 
-                _loggingService?.ReportVerbose(_logCategory, $"Results for Get veterinarians list: {response?.Count} veterinarians. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinars));
+                _loggingService?.ReportVerbose(_logCategory, $"Results for Get veterinarians list: {response?.Count} veterinarians. Took: {timer.ElapsedMilliseconds} milliseconds", ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinarians));
 
                 return response;
             }
             catch (Exception ex)
             {
-                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinars));
+                _loggingService?.ReportError(_logCategory, ex, ErrorReportingLoggingParameters.LogToCrashlytics, nameof(GetVeterinarians));
                 throw;
             }
         }
@@ -422,7 +422,7 @@ namespace ZalveRia.Services
                 Stopwatch timer = new Stopwatch();
                 timer.Start();
 
-                // Same endpoint as GetVeterinars, filtered by the breeder user type.
+                // Same endpoint as GetVeterinarians, filtered by the breeder user type.
                 var response = await _httpService.Get<List<User>>(serviceUrl, $"user?usertype={UserType.Breeder}", null, null, _localService.ServicebusSettings.SasToken);
                 timer.Stop();
 

@@ -226,7 +226,7 @@ namespace ZalveRia.ViewModels
          {
             // Any exception during the fetch or setup ends in the retry dialog. The HTTP status
             // goes only into the log.
-            DisplayAnimalRetrivalErrorMessage(e.GetHttpStatusCode());
+            DisplayAnimalRetrievalErrorMessage(e.GetHttpStatusCode());
          }
       }
 
@@ -250,7 +250,7 @@ namespace ZalveRia.ViewModels
       /// <summary>
       /// Unused is the default when no status code is available.
       /// </summary>
-      private void DisplayAnimalRetrivalErrorMessage(HttpStatusCode code = HttpStatusCode.Unused)
+      private void DisplayAnimalRetrievalErrorMessage(HttpStatusCode code = HttpStatusCode.Unused)
       {
          Logger?.ReportVerbose(LogCategory, $"About to display cow info retrival error message for code= {code}");
          if (IsNotConnected)

@@ -179,20 +179,20 @@ namespace ZalveRia.ViewModels
             SearchByTag(input, InputMethod.Wand);
         }
 
-        private void OnNewNfcTag(string str)
+        private void OnNewNfcTag(string tag)
         {
-            Logger?.ReportDebug(LogCategory, $"New Nfc tag received: {str}");
+            Logger?.ReportDebug(LogCategory, $"New Nfc tag received: {tag}");
             try
             {
           
                 // A tag equal to the current search text, or any tag read while busy, is dropped
                 // here; the log line below is reached only for tags that are actually searched.
-                if((SearchText != null && SearchText.Equals(str)) || IsBusy)
+                if((SearchText != null && SearchText.Equals(tag)) || IsBusy)
                 {
                     return;
                 }
-                Logger?.ReportDebug(LogCategory, $"New Nfc tag received but ignored. {nameof(SearchText)}={SearchText}. tag={str} {nameof(IsBusy)}={IsBusy}");
-                SearchByTag(str, InputMethod.NfcReader);
+                Logger?.ReportDebug(LogCategory, $"New Nfc tag received but ignored. {nameof(SearchText)}={SearchText}. tag={tag} {nameof(IsBusy)}={IsBusy}");
+                SearchByTag(tag, InputMethod.NfcReader);
             }
             catch (Exception ex)
             {

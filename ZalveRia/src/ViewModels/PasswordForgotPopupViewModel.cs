@@ -116,12 +116,12 @@ namespace ZalveRia.ViewModels
             Logger?.ReportVerbose(LogCategory, $"Displaying forgot password message for code: {code}");
 
             if (_dialogService is null || AnalyticsService is null) return;
-            var animalInfoAnalyticsEvent = new AppAnalyticsEvent("ForgotPassword", null);
+            var forgotPasswordAnalyticsEvent = new AppAnalyticsEvent("ForgotPassword", null);
             switch (code)
             {
                 case HttpStatusCode.OK:
                     await AlertAsync(AppResources.ForgotPasswordSuccessMessage);
-                    animalInfoAnalyticsEvent.ActionStatus = "Success";
+                    forgotPasswordAnalyticsEvent.ActionStatus = "Success";
                     // Only success closes the popup; on failure it stays open so the user can
                     // retry.
                     ExitPopupCommand.Execute(null);
@@ -129,7 +129,7 @@ namespace ZalveRia.ViewModels
                 case HttpStatusCode.NotFound:
                 case HttpStatusCode.Unused:
                     await AlertAsync(AppResources.ForgotPasswordUserNameNotFoundMessage);
-                    animalInfoAnalyticsEvent.ActionStatus = "Failure-UserNameNotFound";
+                    forgotPasswordAnalyticsEvent.ActionStatus = "Failure-UserNameNotFound";
                     break;
                 default:
                     // The format receives a line break and the numeric status code, for example
@@ -137,11 +137,11 @@ namespace ZalveRia.ViewModels
                     await AlertAsync(string.Format(AppResources.ForgotPasswordGeneralErrorMessage,
                                                    System.Environment.NewLine,
                                                    (int) code));
-                    animalInfoAnalyticsEvent.ActionStatus = "Failure-GeneralError";
+                    forgotPasswordAnalyticsEvent.ActionStatus = "Failure-GeneralError";
                     break;
             }
 
-            AnalyticsService.TrackEvent(animalInfoAnalyticsEvent);
+            AnalyticsService.TrackEvent(forgotPasswordAnalyticsEvent);
         }
 
         private async Task AlertAsync(string msg)

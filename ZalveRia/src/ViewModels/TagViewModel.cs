@@ -111,12 +111,12 @@ namespace ZalveRia.ViewModels
         /// Ignores empty reads and reads that arrive while the current tag is marked for removal.
         /// The vibration tells the user that a tag was accepted.
         /// </summary>
-        public void OnNewTagFromNfc(string str)
+        public void OnNewTagFromNfc(string tag)
         {
-            if(!string.IsNullOrEmpty(str) && !RemoveCurrentTag)
+            if(!string.IsNullOrEmpty(tag) && !RemoveCurrentTag)
             {
                 Vibration.Vibrate();
-                NewTag.Value = str;
+                NewTag.Value = tag;
             }
         }
     }

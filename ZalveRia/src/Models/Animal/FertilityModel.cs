@@ -7,7 +7,7 @@ namespace ZalveRia.Models.Animal
     {
         public DateTime? HeatStartTime { get; set; }
 
-        public FertiltiyWindow Window { get; set; }
+        public FertilityWindow Window { get; set; }
 
         public List<HeatIndicator> HeatIndicators { get; set; }
 
@@ -45,7 +45,7 @@ namespace ZalveRia.Models.Animal
 
         public FertilityInfo Info { get; set; }
 
-        public FertiltiyWindow Window { get; set; }
+        public FertilityWindow Window { get; set; }
 
         public List<HeatIndicator> HeatStartTimes { get; set; }
 

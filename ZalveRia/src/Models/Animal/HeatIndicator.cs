@@ -17,7 +17,7 @@ namespace ZalveRia.Models.Animal
     /// <summary>
     /// The fertility window, given by its start and end time.
     /// </summary>
-    public class FertiltiyWindow
+    public class FertilityWindow
     {
         public DateTime StartTime { get; set; }
 

@@ -43,7 +43,7 @@ namespace ZalveRia.ViewModels.Actions
         /// How long the success or failure result stays up before the page moves on by itself, if
         /// the user has not already tapped.
         /// </summary>
-        private readonly TimeSpan _msWaitForUser = TimeSpan.FromMilliseconds(4000);
+        private readonly TimeSpan _waitForUser = TimeSpan.FromMilliseconds(4000);
 
         #region Constructor
 
@@ -283,7 +283,7 @@ namespace ZalveRia.ViewModels.Actions
                 // Runs once, since every path returns false. If the user already tapped success or
                 // failure, the timer only clears the dirty flag; otherwise it acts as if the user
                 // had tapped the matching button.
-                Device.StartTimer(_msWaitForUser, () =>
+                Device.StartTimer(_waitForUser, () =>
                 {
                     if (_continued)
                     {

@@ -37,7 +37,7 @@ namespace ZalveRia.ViewModels.Actions
         }
 
 
-        public double StepFrequency01 => 0.25;
+        public double StepFrequency => 0.25;
 
 
         public double SelectedBcs
@@ -48,7 +48,7 @@ namespace ZalveRia.ViewModels.Actions
                 // Snaps input to the nearest quarter, e.g. 3.3 / 0.25 = 13.2, rounded to 13, times
                 // 0.25 gives 3.25. Math.Round uses banker's rounding, so 3.125 becomes 3.0, not
                 // 3.25.
-                double newSelectedBCS = Math.Round(value / StepFrequency01) * StepFrequency01;
+                double newSelectedBCS = Math.Round(value / StepFrequency) * StepFrequency;
                 // Setting the same value again after snapping raises no change, so it does not
                 // mark the page dirty.
                 if (Math.Abs(_selectedBcs - newSelectedBCS) > 0) //changes must not be compared using '!='

@@ -211,16 +211,16 @@ namespace ZalveRia.ViewModels.Actions
             }
             else
             {
-                // act is how many whole days the check date lies before today. Here
+                // daysSinceCheckDate is how many whole days the check date lies before today. Here
                 // _daysAfterInsemination is counted from today, so moving the check date back
                 // shortens the gap.
-                var act = (DateTime.Now - SelectedDate).Days;
+                var daysSinceCheckDate = (DateTime.Now - SelectedDate).Days;
 
                 // For example, with 60 days since insemination and a check dated 10 days ago: 60 -
                 // 10 = 50, so the insemination date is 50 days before the check date.
-                InseminationDate = SelectedDate.AddDays(-(_daysAfterInsemination - act));
+                InseminationDate = SelectedDate.AddDays(-(_daysAfterInsemination - daysSinceCheckDate));
 
-                // If the check date falls before the derived insemination date (act greater than
+                // If the check date falls before the derived insemination date (daysSinceCheckDate greater than
                 // the days since insemination), the values reset to the default 40.
                 if ((SelectedDate - InseminationDate)?.Days < 0)
                 {

@@ -240,10 +240,10 @@ namespace ZalveRia.ViewModels.Lists
         /// <summary>
         /// Get filtered list of animals out of the liste numebr.
         /// </summary>
-        /// <param name="animalId">Liste numebr to filter animals.</param>
+        /// <param name="searchText">Liste numebr to filter animals.</param>
         /// <param name="searchPassiveTag">Indication to filter animals by tag.</param>
         /// <returns></returns>
-        internal IList<Animal> GetAnimals(string animalId, bool searchPassiveTag = false)
+        internal IList<Animal> GetAnimals(string searchText, bool searchPassiveTag = false)
         {
             try
             {
@@ -252,8 +252,8 @@ namespace ZalveRia.ViewModels.Lists
                     // At most 25 matches are kept, and only then sorted by AnimalId, so which 25
                     // are kept follows list order, not number order.
                     return Animals?.Where(animal =>
-                                animal.PassiveTag1 != null && animal.PassiveTag1.EndsWith(animalId)
-                                    || animal.PassiveTag2 != null && animal.PassiveTag2.EndsWith(animalId)).Take(25)
+                                animal.PassiveTag1 != null && animal.PassiveTag1.EndsWith(searchText)
+                                    || animal.PassiveTag2 != null && animal.PassiveTag2.EndsWith(searchText)).Take(25)
                                 .OrderBy(animal => animal.AnimalId).ToList();
                 }
 
@@ -261,7 +261,7 @@ namespace ZalveRia.ViewModels.Lists
                 // so "12" matches an id such as "A-12-3". An animal with a null AnimalId throws
                 // here and makes the method return null.
                 return Animals?.Where(animal =>
-                            string.Join("", animal.AnimalId.ToCharArray().Where(char.IsDigit)).StartsWith(animalId.ToString())).Take(25)
+                            string.Join("", animal.AnimalId.ToCharArray().Where(char.IsDigit)).StartsWith(searchText)).Take(25)
                             .OrderBy(animal => animal.AnimalId).ToList();
             }
             catch (Exception ex)

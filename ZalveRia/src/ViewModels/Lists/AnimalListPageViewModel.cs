@@ -176,9 +176,9 @@ namespace ZalveRia.ViewModels.Lists
 
                     case ListType.InseminationList:
                         
-                        var animalsForInsemenation = await _animalService.GetAnimalForInsemminationList();
+                        var animalsForInsemination = await _animalService.GetAnimalForInseminationList();
                          
-                        this.Animals = new List<Animal>(animalsForInsemenation);
+                        this.Animals = new List<Animal>(animalsForInsemination);
                         analyticsType = "InseminationList";
                         break;
                     case ListType.SuspectedSickList:

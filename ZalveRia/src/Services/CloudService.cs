@@ -1,5 +1,6 @@
 using ZalveRia.Consts;
 using Evnotor.Mobile.CoreStandard;
+using Evnotor.Mobile.CoreStandard.Consts;
 using Evnotor.Mobile.CoreStandard.Providers;
 using Evnotor.Mobile.CoreStandard.Services;
 using System;
@@ -83,7 +84,7 @@ namespace ZalveRia.Services
                 // blob name.
                 var farmId = LocalService.UserCredentials?.FarmCode.ToString();
 
-                string storageConnectionString = await _cloudStorageService.GetStorageConnectionString(6);
+                string storageConnectionString = await _cloudStorageService.GetStorageConnectionString((int)DeviceType.MyPhone);
 
                 Dictionary<string, string> filesToUpload = new Dictionary<string, string>();
 

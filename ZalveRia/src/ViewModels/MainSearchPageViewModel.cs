@@ -474,7 +474,7 @@ namespace ZalveRia.ViewModels
                     // Navigation is posted to the main thread and not awaited, so the reset of
                     // _currentSelection and IsBusy after the lock happens before the page has
                     // opened.
-                    Device.BeginInvokeOnMainThread(async () => await NavigationService.NavigateAsync(AppPages.AnimalPage.ToString(), ("animal", (object)animal), ("LoadData", (object)true)));
+                    Device.BeginInvokeOnMainThread(async () => await NavigationService.NavigateAsync(AppPages.AnimalPage.ToString(), ("animal", animal), ("LoadData", true)));
                 }
 
             }

@@ -150,11 +150,11 @@ namespace ZalveRia.Models.Animal
                 var yield = info.Yield.Value;
                 var averageYield = info.AverageYield.Value;
 
-                if ((double) yield < averageYield * 0.85)
+                if (yield < averageYield * 0.85)
                 {
                     MilkTrend = MilkTrendStatus.Down;
                 }
-                else if ((double) yield > averageYield * 1.15)
+                else if (yield > averageYield * 1.15)
                 {
                     MilkTrend = MilkTrendStatus.Up;
                 }

@@ -115,7 +115,7 @@ namespace ZalveRia.ViewModels.Actions
                // With no breeder selected, ResponsiblePersonId is sent as 0.
                action.ResponsiblePersonId = SelectedBreeder?.Id ?? 0;
 
-                await SaveActionAsync(new List<BaseAction> { (BaseAction)action },SelectedInseminationAction);
+                await SaveActionAsync(new List<BaseAction> { action },SelectedInseminationAction);
                 // The breeder and bull used are remembered only after SaveActionAsync returns
                 // without throwing; OnNavigatedTo reads them back to preselect both fields.
                 _localService.UpdateInseminationEventHistory(new LastInseminationEvent
@@ -167,7 +167,7 @@ namespace ZalveRia.ViewModels.Actions
             }
             catch (Exception e)
             {
-                Logger.ReportError("View Models", e, 200, "OnNavigatedTo", 130);
+                Logger.ReportError("View Models", e);
             }
         }
 

@@ -184,12 +184,12 @@ namespace ZalveRia.ViewModels.Lists
                     case ListType.SuspectedSickList:
                         var sickAnimals = await _animalService.GetSuspectedSickList();
                         sickAnimals = sickAnimals.OrderBy(a => a.GroupNumber).ToList();
-                        this.Animals = new List<Animal>(sickAnimals).ToList();
+                        this.Animals = new List<Animal>(sickAnimals);
                         analyticsType = "SuspectedSickList";
                         break;
                     case ListType.MyList:
                         var myList = LocalService.GetMyListAnimals();
-                        this.Animals = new List<Animal>(myList).ToList();
+                        this.Animals = new List<Animal>(myList);
                         // For MyList this value is replaced right after the switch by the first
                         // 100 animals.
                         SearchResults = new ObservableCollection<Animal>(myList);

@@ -47,7 +47,7 @@ namespace ZalveRia.Droid
 
         public readonly string LogCategory = "MainActivity";
 
-        private void HandelNewNfcTag(Intent intent)
+        private void HandleNewNfcTag(Intent intent)
         {
             Log.Info("Evnotor SeldeNix Pro_NFC", "New nfc tag received");
 
@@ -83,7 +83,7 @@ namespace ZalveRia.Droid
             }
             catch (Exception ex)
             {
-                _loggingService.ReportError(LogCategory, "HandelNewNfcTag Failed! " + ex.Message);
+                _loggingService.ReportError(LogCategory, "HandleNewNfcTag Failed! " + ex.Message);
             }
         }
 
@@ -173,7 +173,7 @@ namespace ZalveRia.Droid
                 {
                     // Parsing runs off the UI thread, so the publish of NfcTagDiscoveredEvent
                     // happens on a pool thread and subscribers must marshal to the UI themselves.
-                    Task.Run(() => HandelNewNfcTag(intent));
+                    Task.Run(() => HandleNewNfcTag(intent));
                 }
             }
             catch (Exception ex)

@@ -212,8 +212,8 @@ namespace ZalveRia.Tests
                     Assert.Equal(culture, new AndroidLocaleProvider().DeviceCultureInfo.Name);
                 }
 
-                Assert.Equal("yi", CultureInfoMap.GetLocalCode("ji"));
-                Assert.Null(CultureInfoMap.GetLocalCode(" "));
+                Assert.Equal("yi", CultureInfoMap.GetLocaleCode("ji"));
+                Assert.Null(CultureInfoMap.GetLocaleCode(" "));
             }
             finally
             {

@@ -7,14 +7,14 @@ namespace ZalveRia.Common
     /// </summary>
     public static class CultureInfoMap
     {
-        public static string GetLocalCode(string localCode)
+        public static string GetLocaleCode(string localeCode)
         {
-            if (string.IsNullOrWhiteSpace(localCode))
+            if (string.IsNullOrWhiteSpace(localeCode))
             {
                 return null;
             }
 
-            var parts = localCode.Trim().Split(new[] { '_', '-' }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = localeCode.Trim().Split(new[] { '_', '-' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0)
             {
                 return null;

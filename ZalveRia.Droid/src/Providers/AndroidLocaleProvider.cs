@@ -14,16 +14,16 @@ namespace ZalveRia.Droid.Providers
             {
                 // With a script set, ToString would include it, so only language and country are
                 // kept.
-                var localCode = string.IsNullOrEmpty(Java.Util.Locale.Default.Script)
+                var localeCode = string.IsNullOrEmpty(Java.Util.Locale.Default.Script)
                     ? Java.Util.Locale.Default.ToString()
                     : $"{Java.Util.Locale.Default.Language}_{Java.Util.Locale.Default.Country}";
 
-                localCode = CultureInfoMap.GetLocalCode(localCode);
+                localeCode = CultureInfoMap.GetLocaleCode(localeCode);
 
                 System.Globalization.CultureInfo ci;
                 try
                 {
-                    ci = new System.Globalization.CultureInfo(localCode);
+                    ci = new System.Globalization.CultureInfo(localeCode);
                     // Hebrew cultures get fixed day-first patterns, e.g. 5 March 2024 shows as
                     // 05/03/2024 long and 05/03/24 short.
                     if (!string.IsNullOrEmpty(ci.TwoLetterISOLanguageName) &&
